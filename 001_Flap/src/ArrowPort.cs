@@ -69,7 +69,7 @@ namespace Flap
             Arrow.GravityAffected result = Arrow.GravityAffected.FALLS_TO_EARTH;
             switch (gravityAffected)
             {
-                case FlapSettings.BuildingSettings.ArrowPortSettings.GravityAffected.VERTICAL:
+                case FlapSettings.BuildingSettings.ArrowPortSettings.GravityAffected.IGNORE_GRAVITY:
                     result = Arrow.GravityAffected.IGNORE_GRAVITY;
                     break;
                 case FlapSettings.BuildingSettings.ArrowPortSettings.GravityAffected.HOMING:
@@ -87,7 +87,7 @@ namespace Flap
             Arrow.FlamingState result = Arrow.FlamingState.EXTINGUISHED;
             switch (flamingState)
             {
-                case FlapSettings.BuildingSettings.ArrowPortSettings.FlamingState.FIERY:
+                case FlapSettings.BuildingSettings.ArrowPortSettings.FlamingState.FIREBALL:
                     result = Arrow.FlamingState.FIREBALL;
                     break;
                 case FlapSettings.BuildingSettings.ArrowPortSettings.FlamingState.FLAMING:

@@ -369,8 +369,8 @@ namespace Flap
                         // therefore open and close in pairs to stay aligned with _bonusSection.
                         _bonusSection[_bonusSectionIndex].add(b);
                         b.inBonusSection(_bonusSection[_bonusSectionIndex]);
-                        b.addParticleEmitter("Settings/twinkle_particles", Vector2.Zero,b.SourceRectangle);
-                        b.addParticleEmitter("Settings/twinkle_particles", Vector2.Zero, b.SourceRectangle);
+                        b.addParticleEmitter("settings/twinkle_particles", Vector2.Zero,b.SourceRectangle);
+                        b.addParticleEmitter("settings/twinkle_particles", Vector2.Zero, b.SourceRectangle);
 
                     }
                     if (!_levelSettings.IsVolcanoLevel && 
@@ -482,30 +482,30 @@ namespace Flap
             _gryphonSheet = TextureManager.Instance().texture(_gryphonSettings.Texture);
             TextureManager.Instance().normalMapTexture(_gryphonSettings.Texture);
             _buildingDefinition = new Dictionary<char, FlapSettings.BuildingSettings>(10);
-            _buildingDefinition.Add('H', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/H"));
-            _buildingDefinition.Add('T', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/T"));
-            _buildingDefinition.Add('W', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/W"));
-            _buildingDefinition.Add('Y', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/Y"));
-            _buildingDefinition.Add('K', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/K"));
-            _buildingDefinition.Add('A', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/A"));
-            _buildingDefinition.Add('R', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/R"));
-            _buildingDefinition.Add('S', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/S"));
-            _buildingDefinition.Add('Z', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/Z"));
-            _buildingDefinition.Add('P', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/P"));
-            _buildingDefinition.Add('Q', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/Q"));
-            _buildingDefinition.Add('G', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/G"));
-            _buildingDefinition.Add('J', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/J"));
-            _buildingDefinition.Add('V', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/V"));
-            _buildingDefinition.Add('U', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/U"));
-            _buildingDefinition.Add('B', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/B"));
-            _buildingDefinition.Add('1', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/1"));
-            _buildingDefinition.Add('2', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/2"));
-            _buildingDefinition.Add('C', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/C"));
-            _buildingDefinition.Add('D', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/D"));
-            _buildingDefinition.Add('E', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/E"));
-            _buildingDefinition.Add('L', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/L"));
-            _buildingDefinition.Add('M', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/M"));
-            _buildingDefinition.Add('F', Game.Content.Load<FlapSettings.BuildingSettings>("Settings/buildings/F"));
+            _buildingDefinition.Add('H', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/H"));
+            _buildingDefinition.Add('T', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/T"));
+            _buildingDefinition.Add('W', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/W"));
+            _buildingDefinition.Add('Y', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/Y"));
+            _buildingDefinition.Add('K', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/K"));
+            _buildingDefinition.Add('A', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/A"));
+            _buildingDefinition.Add('R', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/R"));
+            _buildingDefinition.Add('S', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/S"));
+            _buildingDefinition.Add('Z', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/Z"));
+            _buildingDefinition.Add('P', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/P"));
+            _buildingDefinition.Add('Q', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/Q"));
+            _buildingDefinition.Add('G', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/G"));
+            _buildingDefinition.Add('J', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/J"));
+            _buildingDefinition.Add('V', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/V"));
+            _buildingDefinition.Add('U', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/U"));
+            _buildingDefinition.Add('B', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/B"));
+            _buildingDefinition.Add('1', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/1"));
+            _buildingDefinition.Add('2', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/2"));
+            _buildingDefinition.Add('C', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/C"));
+            _buildingDefinition.Add('D', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/D"));
+            _buildingDefinition.Add('E', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/E"));
+            _buildingDefinition.Add('L', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/L"));
+            _buildingDefinition.Add('M', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/M"));
+            _buildingDefinition.Add('F', Game.Content.Load<FlapSettings.BuildingSettings>("settings/buildings/F"));
             // The nest building's height sets how far above the ground new gryphons appear in
             // createGryphon.
             Texture2D ggs = TextureManager.Instance().texture(_buildingDefinition['G'].Texture);
@@ -1156,7 +1156,7 @@ namespace Flap
         {
             ks = _gryphonSettings;
             flaming = FlapSettings.BuildingSettings.ArrowPortSettings.FlamingState.FLAMING;
-            gravity = FlapSettings.BuildingSettings.ArrowPortSettings.GravityAffected.FALLS_TO_EARTH;
+            gravity = FlapSettings.BuildingSettings.ArrowPortSettings.GravityAffected.FALL_TO_EARTH;
             ignoreShield = false;
             overrideTexture = string.Empty;
             fireSound = string.Empty;
@@ -1176,8 +1176,8 @@ namespace Flap
                     break;
                 case Gryphon.MilitaryRank.CLOUD:
                     ks = _gryphonCloudSettings;
-                    flaming = FlapSettings.BuildingSettings.ArrowPortSettings.FlamingState.LIGHTNING_BOLT;
-                    gravity = FlapSettings.BuildingSettings.ArrowPortSettings.GravityAffected.STAND_STILL;
+                    flaming = FlapSettings.BuildingSettings.ArrowPortSettings.FlamingState.LIGHTNING;
+                    gravity = FlapSettings.BuildingSettings.ArrowPortSettings.GravityAffected.IGNORE_GRAVITY;
                     overrideTexture = "textures/small_lightning";
                     ignoreShield = true;
                     fireSound = "lightning_fire";
@@ -1241,7 +1241,7 @@ namespace Flap
             {
                 pos.X = Game.GraphicsDevice.Viewport.TitleSafeArea.Left;
             }
-            Texture2D ms = ManaSprite.ManaSpriteType.MANAPOINT == t ? _manaSpriteTexture : _manaHealthSpriteTexture;
+            Texture2D ms = ManaSprite.ManaSpriteType.MANA == t ? _manaSpriteTexture : _manaHealthSpriteTexture;
             ManaSprite m = new ManaSprite(_engine, pos, value, ms , t);
             _manaSprite.Add(m);
         }

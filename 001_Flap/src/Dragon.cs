@@ -142,7 +142,7 @@ namespace Flap
             
             for (int i = 0; i != 8; ++i)
             {
-                Powerup p = new Powerup(Engine.Content, string.Format("Settings/powerup/powerup{0}", i), this);
+                Powerup p = new Powerup(Engine.Content, string.Format("settings/powerup/powerup{0}", i), this);
                 _powerup.Add(p);
             }
         }

@@ -185,7 +185,7 @@ namespace Flap
         /// <param name="font">The font.</param>
         /// <param name="copyrightFont">The copyright font.</param>
         /// <param name="args">The args to pass to the string.</param>
-        internal void Draw(SpriteBatch spriteBatch, SpriteFont font, SpriteFont copyrightFont, object[] args)
+        internal void Draw(SpriteBatch spriteBatch, SpriteFont font, SpriteFont copyrightFont, params object[] args)
         {
             Vector2 size = Vector2.Zero;
             // Vector2.Zero marks that layout has not been computed yet. Positions are measured on

@@ -138,7 +138,7 @@ namespace Flap
             {
                 _particle.Add(new Particle (texture, 
                                             _engine,
-                                            (_settings.CheckCollisions == true) ? Particle.CheckCollisions.YES : Particle.CheckCollisions.NO
+                                            (_settings.CheckCollisions == true) ? Particle.CheckCollisions.CHECK : Particle.CheckCollisions.DO_NOT_CHECK
                                             )
                              );
             }
