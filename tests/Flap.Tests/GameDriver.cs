@@ -48,31 +48,32 @@ namespace Flap.Tests
             }
             Environment.SetEnvironmentVariable("FLAP_SAVE_DIR", SaveFolder);
             Gamer.SignedInGamers.Clear();
-            using (FlapGame game = new FlapGame())
+            // The game is not disposed: MonoGame cannot bring SDL's GL context or OpenAL back up
+            // for a second game in the same process once the first has shut them down.
+            FlapGame game = new FlapGame();
+            GameDriver driver = new GameDriver(game, script);
+            game.Components.Add(driver);
+            VirtualPad.Attach();
+            Thread thread = new Thread(driver.RunScript);
+            thread.Start();
+            try
             {
-                GameDriver driver = new GameDriver(game, script);
-                game.Components.Add(driver);
-                VirtualPad.Attach();
-                Thread thread = new Thread(driver.RunScript);
-                thread.Start();
-                try
-                {
-                    game.Run();
-                }
-                finally
-                {
-                    driver.GameExited = !driver._scriptDone;
-                    driver._gameEnded = true;
-                    driver._toScript.Release();
-                    thread.Join(TimeSpan.FromSeconds(10));
-                    VirtualPad.Detach();
-                }
-                if (driver._failure != null)
-                {
-                    throw new Exception("Script failed", driver._failure);
-                }
-                return driver;
+                game.Run();
             }
+            finally
+            {
+                driver.GameExited = !driver._scriptDone;
+                driver._gameEnded = true;
+                driver._toScript.Release();
+                thread.Join(TimeSpan.FromSeconds(10));
+                VirtualPad.Detach();
+                Microsoft.Xna.Framework.Media.MediaPlayer.Stop();
+            }
+            if (driver._failure != null)
+            {
+                throw new Exception("Script failed", driver._failure);
+            }
+            return driver;
         }
 
         private void RunScript()
@@ -138,6 +139,33 @@ namespace Flap.Tests
             Frames(4);
             VirtualPad.Button(button, false);
             Frames(4);
+        }
+
+        /// <summary>
+        /// Holds a D-pad direction for one menu step: menus read the D-pad once every
+        /// IntervalBetweenMenuDPad (0.15 s, so every 9 frames at 60 a second).
+        /// </summary>
+        public void Move(Buttons direction)
+        {
+            VirtualPad.Button(direction, true);
+            Frames(9);
+            VirtualPad.Button(direction, false);
+            Frames(2);
+        }
+
+        /// <summary>Moves the current menu's selection down to the line, then presses A.</summary>
+        public void Choose(int line)
+        {
+            object menu = CurrentMenu;
+            for (int i = 0; (int)Field(menu, "_selectedLine") != line; i++)
+            {
+                if (i == 20)
+                {
+                    throw new TimeoutException("Line " + line + " not reached");
+                }
+                Move(Buttons.DPadDown);
+            }
+            Press(Buttons.A);
         }
 
         public object Field(object target, string name)
