@@ -127,7 +127,9 @@ namespace Flap
                                           SPRITE_HEIGHT
                                           );
 
-            if (Engine.Background.hasCollided(this))
+            // A target that is hit sets the bomb off itself, so only a bomb still alive explodes
+            // here (off screen or on the ground).
+            if (Engine.Background.hasCollided(this) && IsAlive)
             {
                 doCollision(CollisionExplosion.GROUND);
             }

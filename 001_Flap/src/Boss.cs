@@ -235,7 +235,7 @@ namespace Flap
 
 		internal bool hasCollided(Bomb bomb)
 		{
-			bool hasDied = false;
+			bool collided = false;
 
 			if (IsAlive && Visible && bomb.hasCollided(new Rectangle((int)(Position.X - Origin.X),
 				(int)(Position.Y - Origin.Y), SourceRectangle.Width, SourceRectangle.Height)))
@@ -255,6 +255,7 @@ namespace Flap
 				{
 					int damage = bomb.Damage();
 					bomb.doCollision(Bomb.CollisionExplosion.GROUND);
+					collided = true;
 
 					if (_shieldRemaining > 0)
 					{
@@ -277,9 +278,7 @@ namespace Flap
 				}
 			}
 
-			// The result is always false; a death is reported through hasKilled and becomeDead
-			// instead.
-			return hasDied;
+			return collided;
 		}
 
 		private void removeTwinkleEmitter()

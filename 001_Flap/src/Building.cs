@@ -120,6 +120,7 @@ namespace Flap
             {
                 int attackPower = bomb.Damage();
                 bomb.doCollision(Bomb.CollisionExplosion.GROUND);
+                collided = true;
 
                 // A hit on a shield never reaches hit points, even when the damage exceeds the
                 // shield. Shield 3 against damage 5 leaves the shield at -2, and the building
@@ -144,7 +145,6 @@ namespace Flap
                     }
                 }
             }
-            // collided is never set, so callers always get false back.
             return collided;
         }
 

@@ -139,7 +139,8 @@ namespace Flap
             _powerup = new List<Powerup>(8);
             _availablePowerup = new List<Powerup>(8);
             _newAvailablePowerup = new List<Powerup>(8);
-            
+            _selectedPowerup = 0;
+
             for (int i = 0; i != 8; ++i)
             {
                 Powerup p = new Powerup(Engine.Content, string.Format("settings/powerup/powerup{0}", i), this);
@@ -170,8 +171,8 @@ namespace Flap
 
         private void selectPowerup(int p)
         {
-            // Relies on _selectedPowerup still being a valid index; the list only ever grows, so
-            // an old index stays in range.
+            // Relies on _selectedPowerup still being a valid index: the list only grows until
+            // createPowerups rebuilds it and resets the selection.
             _availablePowerup[_selectedPowerup].Selected = false;
             _availablePowerup[p].Selected = true;
             _selectedPowerup = p;

@@ -188,6 +188,7 @@ namespace Flap
             {
                 int damage = bomb.Damage();
                 bomb.doCollision(Bomb.CollisionExplosion.GROUND);
+                collided = true;
                 // While the shield holds, all damage goes to the shield and can drive it negative;
                 // hit points are only touched once it is zero or below.
                 if (_shieldRemaining > 0)

@@ -113,6 +113,7 @@ namespace Flap
             {
                 updateHitPoints(bomb.Damage());
                 bomb.doCollision(Bomb.CollisionExplosion.GROUND);
+                collided = true;
 
                 if (! IsAlive)
                 {

@@ -416,6 +416,8 @@ namespace Flap
                             }
 
                         }
+                        collided = true;
+                        break;
                     }
                 }
             }
