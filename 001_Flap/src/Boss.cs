@@ -44,6 +44,8 @@ namespace Flap
 			FlapSettings.BossSettings.EarthPowerSettings _settings;
 			Texture2D _earthPowerTexture;
 			Vector2 _position = Vector2.Zero;
+			Vector2 _start;
+			Vector2 _end;
 
 			TimeSpan _resetTime = TimeSpan.Zero;
 
@@ -53,11 +55,13 @@ namespace Flap
 				_settings = settings;
 				_earthPowerTexture = TextureManager.Instance().texture(_settings.Texture);
 				_position = _settings.StartPosition;
+				_start = _settings.StartPosition;
+				_end = _settings.EndPosition;
 			}
 
 			/// <summary>
-			/// The offsets stored in the shared settings object are shifted here, so building a
-			/// second instance from the same settings shifts them again.
+			/// The offsets are shifted by off in this instance only; the shared settings object
+			/// is left as it is.
 			/// </summary>
 			public EarthPower(Boss parent, FlapSettings.BossSettings.EarthPowerSettings settings, Vector2 off)
 			{
@@ -66,8 +70,8 @@ namespace Flap
 				_earthPowerTexture = TextureManager.Instance().texture(_settings.Texture);
 				_position = _settings.StartPosition - off;
 
-				_settings.StartPosition -= off;
-				_settings.EndPosition -= off;
+				_start = _settings.StartPosition - off;
+				_end = _settings.EndPosition - off;
 			}
 
 			public void Update(GameTime gt)
@@ -81,7 +85,7 @@ namespace Flap
 				// EndPosition to StartPosition and then jumps back.
 				float lerp = (float)((_resetTime - gt.TotalGameTime).TotalSeconds / _settings.Seconds);
 
-				_position = Vector2.Lerp(_settings.StartPosition, _settings.EndPosition, lerp);
+				_position = Vector2.Lerp(_start, _end, lerp);
 			}
 
 			public void Draw(GameTime gt, SpriteBatch spriteBatch)

@@ -572,7 +572,16 @@ namespace Flap
                     }
                 }
             }
-            base.Update(gameTime);
+            // As XNA did, a component that an earlier one disabled in this update (a dead actor,
+            // or a level's actors when it ends) is skipped; MonoGame's base.Update does not.
+            foreach (IGameComponent component in new List<IGameComponent>(Components))
+            {
+                IUpdateable updateable = component as IUpdateable;
+                if (updateable != null && updateable.Enabled)
+                {
+                    updateable.Update(gameTime);
+                }
+            }
         }
 
         public void goMainMenuSetDragonPlayerIndex()

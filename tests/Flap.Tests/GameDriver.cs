@@ -22,6 +22,7 @@ namespace Flap.Tests
         private Exception _failure;
         private bool _scriptDone;
         private bool _gameEnded;
+        private Action _onGameThread;
 
         public FlapGame Flap { get; private set; }
 
@@ -100,6 +101,12 @@ namespace Flap.Tests
             {
                 return;
             }
+            if (_onGameThread != null)
+            {
+                Action action = _onGameThread;
+                _onGameThread = null;
+                action();
+            }
             _toScript.Release();
             _toGame.Wait();
             VirtualPad.Update();
@@ -107,6 +114,16 @@ namespace Flap.Tests
             {
                 Game.Exit();
             }
+        }
+
+        /// <summary>
+        /// Runs the action on the game thread at the start of the next frame's driver update:
+        /// what loads textures or touches the GPU must not run on the script's thread.
+        /// </summary>
+        public void OnGameThread(Action action)
+        {
+            _onGameThread = action;
+            Frames(1);
         }
 
         /// <summary>Lets the game run n frames.</summary>

@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml.Serialization;
+using FlapSettings;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Xunit;
+
+namespace Flap.Tests
+{
+    public class LevelTests
+    {
+        /// <summary>Flies over the target and drops bombs until it is destroyed.</summary>
+        private static void BombUntilDead(GameDriver d, Actor target, Func<Rectangle> box)
+        {
+            VirtualPad.Button(Buttons.RightTrigger, true);
+            for (int i = 0; target.IsAlive; i++)
+            {
+                Assert.True(i < 600, "target still alive");
+                d.Flap.Dragon.Position = new Vector2(box().Center.X - 101, Math.Max(0, box().Top - 100));
+                d.Frames(1);
+            }
+            VirtualPad.Button(Buttons.RightTrigger, false);
+        }
+
+        [Fact]
+        public void KillingTheBossLeadsToTheNextLevel()
+        {
+            GameDriver.Run(d =>
+            {
+                PlayTests.StartLevel1(d);
+                d.OnGameThread(d.Flap.Background.createBoss);
+                Boss boss = d.Flap.Background.Boss;
+                Assert.True(d.Flap.Background.IsBossActive());
+                boss.HitPoints = 1;
+                BombUntilDead(d, boss, () => new Rectangle((int)(boss.Position.X - boss.Origin.X), (int)(boss.Position.Y - boss.Origin.Y), boss.SourceRectangle.Width, boss.SourceRectangle.Height));
+                // The dragon is kept alive so that no lost life pauses the countdown.
+                d.Until(() => (d.Flap.Dragon.HitPoints = 100) > 0 && d.CurrentMenu == d.Menu(FlapGame.State.START_LEVEL), 900);
+                Assert.Equal(2, d.Flap.Background.Level);
+            });
+        }
+
+        [Fact]
+        public void ASavedBestLevelOfFiveUnlocksLevelFive()
+        {
+            HighscoreTable.ScoreRecord best = new HighscoreTable.ScoreRecord { Name = Environment.UserName, Score = 500, Level = 5 };
+            HighscoreTable.CompleteScoreRecord table = new HighscoreTable.CompleteScoreRecord
+            {
+                _scoreLine = new List<HighscoreTable.ScoreRecord> { best },
+                _playerLevelEntry = new List<HighscoreTable.ScoreRecord> { best },
+                _playerScoreEntry = new List<HighscoreTable.ScoreRecord> { best },
+            };
+            Directory.CreateDirectory(Path.Combine(GameDriver.SaveFolder, "flapxna"));
+            using (Stream file = File.Create(Path.Combine(GameDriver.SaveFolder, "flapxna", "highscoretable.sav")))
+            {
+                new XmlSerializer(typeof(HighscoreTable.CompleteScoreRecord), new[] { typeof(List<HighscoreTable.ScoreRecord>) }).Serialize(file, table);
+            }
+            GameDriver.Run(d =>
+            {
+                d.StartScreenToMainMenu();
+                d.Choose(0);
+                d.Choose(1);
+                Assert.Same(d.Menu(FlapGame.State.START_LEVEL), d.CurrentMenu);
+                d.Press(Buttons.A);
+                Assert.Equal(5, d.Flap.Background.Level);
+                Assert.Equal(6, d.Flap.Dragon.nPowerups());
+            }, clearSaves: false);
+        }
+
+        [Fact]
+        public void DestroyingAWholeBonusSectionGivesALife()
+        {
+            GameDriver.Run(d =>
+            {
+                PlayTests.StartLevel1(d);
+                Assert.Equal(3, d.Flap.Dragon.Lives);
+                object section = ((System.Collections.IList)d.Field(d.Flap.Background, "_bonusSection"))[0];
+                foreach (Building b in new List<Building>((List<Building>)d.Field(section, "_building")))
+                {
+                    BombUntilDead(d, b, () => new Rectangle((int)b.Position.X, (int)b.Position.Y, b.SourceRectangle.Width, b.SourceRectangle.Height));
+                }
+                Assert.Equal(4, d.Flap.Dragon.Lives);
+            });
+        }
+
+        [Fact]
+        public void ABossBuiltAgainKeepsItsEarthPowerPositions()
+        {
+            GameDriver.Run(d =>
+            {
+                BossSettings settings = null;
+                Vector2 start = Vector2.Zero;
+                d.StartScreenToMainMenu();
+                for (int i = 0; i < 2; i++)
+                {
+                    d.Choose(0);
+                    d.Choose(0);
+                    d.Press(Buttons.A);
+                    if (settings == null)
+                    {
+                        settings = d.Flap.Content.Load<BossSettings>("settings/bosses/siege_engine");
+                        start = settings.EarthPower[0].StartPosition;
+                    }
+                    d.OnGameThread(d.Flap.Background.createBoss);
+                    d.Press(Buttons.Start);
+                    d.Choose(5);
+                    d.Choose(2);
+                }
+                Assert.Equal(start, settings.EarthPower[0].StartPosition);
+            });
+        }
+    }
+}
