@@ -109,9 +109,9 @@ namespace Microsoft.Xna.Framework.GamerServices
 
     public class GameDefaults
     {
-        public bool MoveWithRightThumbStick { get; internal set; }
+        public bool MoveWithRightThumbStick { get; } = false;
 
-        public GameDifficulty GameDifficulty { get; internal set; } = GameDifficulty.Normal;
+        public GameDifficulty GameDifficulty { get; } = GameDifficulty.Normal;
     }
 
     public class GamerPresence

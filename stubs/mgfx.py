@@ -63,8 +63,7 @@ def compile_effect(glsl):
     body += struct.pack('<i', len(params) + 1) + records
     body += struct.pack('<i', 1) + string('Technique1') + struct.pack('<ii', 0, 1)
     body += string('Pass1') + struct.pack('<iii', 0, -1, 0) + bytes([0, 0, 0])
-    key = zlib.crc32(body) - (1 << 32 if zlib.crc32(body) >= 1 << 31 else 0)
-    blob = b'MGFX' + bytes([10, 0]) + struct.pack('<i', key) + body + b'MGFX'
+    blob = b'MGFX' + bytes([10, 0]) + struct.pack('<I', zlib.crc32(body)) + body + b'MGFX'
     content = uleb(1) + string(READER) + struct.pack('<i', 0) + uleb(0) + uleb(1) + struct.pack('<i', len(blob)) + blob
     return b'XNBd' + bytes([5, 0]) + struct.pack('<I', 10 + len(content)) + content
 
