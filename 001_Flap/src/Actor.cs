@@ -543,6 +543,7 @@ namespace Flap {
             }
             _parent = null;
             foreach ( Actor a in  _children ) {
+                a._isAlive = false;
                 a.becomeDead();
             }
             destroyParticleEmitters();

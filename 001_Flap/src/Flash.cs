@@ -59,7 +59,7 @@ namespace Flap
         {
             if (!_engine.IsDisplayingMenu())
             {
-                _spriteBatch.Begin(SpriteSortMode.Texture, BlendState.AlphaBlend);
+                _spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend);
 
                 _engine.GraphicsDevice.Textures[1] = (Texture2D)TextureManager.Instance().texture("textures/waterfall");
                 _effect.Parameters["DisplacementScroll"].SetValue(MoveInCircle(gameTime, 0.1f));

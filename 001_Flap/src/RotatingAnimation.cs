@@ -49,7 +49,8 @@ namespace Flap
         // draw image using refraction;
         public void Render(SpriteBatch sp, Vector2 basePosition, Effect effect)
         {
-            sp.Begin();
+            // Immediate, so the effect applied below is the one the sprite is drawn with.
+            sp.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend);
             // The normal map goes in sampler slot 1 because SpriteBatch puts the sprite texture in
             // slot 0.
             _engine.GraphicsDevice.Textures[1] = _normalMapTexture;

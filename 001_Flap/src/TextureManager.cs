@@ -67,9 +67,9 @@ namespace Flap
 
         internal void removeReference(string key)
         {
-            // Disposes the shared texture, so any other holder of the same key is left with a
-            // disposed texture.
-            texture(key).Dispose();
+            // Unloads the shared texture from the content manager too, so a later request loads it
+            // afresh; any other holder of the same key is left with a disposed texture.
+            _engine.Content.UnloadAsset(key);
             _texture.Remove(key);
         }
 

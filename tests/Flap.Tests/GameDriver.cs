@@ -201,6 +201,10 @@ namespace Flap.Tests
             return ((System.Collections.IDictionary)Field(Flap, "_menu"))[state];
         }
 
+        /// <summary>
+        /// Every script begins here: a game that ended on the start screen was seen to crash the
+        /// next game in the process.
+        /// </summary>
         public void StartScreenToMainMenu()
         {
             Frames(5);

@@ -4,6 +4,7 @@ using System.IO;
 using System.Xml.Serialization;
 using FlapSettings;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
@@ -66,6 +67,49 @@ namespace Flap.Tests
                 Assert.Equal(5, d.Flap.Background.Level);
                 Assert.Equal(6, d.Flap.Dragon.nPowerups());
             }, clearSaves: false);
+        }
+
+        [Fact]
+        public void AKnightOnADestroyedBuildingDiesWithIt()
+        {
+            GameDriver.Run(d =>
+            {
+                PlayTests.StartLevel1(d);
+                List<Knight> knights = (List<Knight>)d.Field(d.Flap.Background, "_knight");
+                Knight knight = null;
+                d.Until(() => (knight = knights.Find(k => k.Parent != null && k.Parent.Visible && k.Parent.Position.X < 1000)) != null, 3000);
+                Actor building = knight.Parent;
+                // The bombs fall on the building's left edge, clear of the knight on its roof.
+                BombUntilDead(d, building, () => new Rectangle((int)building.Position.X - 8, (int)building.Position.Y, 32, 1));
+                Assert.False(knight.IsAlive);
+            });
+        }
+
+        [Fact]
+        public void ASailDrawnWithTheShieldEffectIsTinted()
+        {
+            GameDriver.Run(d =>
+            {
+                Color[] plain = new Color[64 * 160], shielded = new Color[64 * 160];
+                d.StartScreenToMainMenu();
+                d.OnGameThread(() =>
+                {
+                    RotatingAnimation sail = new RotatingAnimation(d.Flap, d.Flap.Content, "settings/animations/windmill_sail");
+                    Effect shield = EffectManager.Instance().effect("effects/shield");
+                    shield.Parameters["amount"].SetValue(1.0f);
+                    foreach (Color[] pixels in new[] { plain, shielded })
+                    {
+                        using (RenderTarget2D target = new RenderTarget2D(d.Flap.GraphicsDevice, 64, 160))
+                        {
+                            d.Flap.GraphicsDevice.SetRenderTarget(target);
+                            sail.Render(d.Flap.SpriteBatch, Vector2.Zero, pixels == plain ? null : shield);
+                            d.Flap.GraphicsDevice.SetRenderTarget(null);
+                            target.GetData(pixels);
+                        }
+                    }
+                });
+                Assert.NotEqual(plain[100 * 64 + 48], shielded[100 * 64 + 48]);
+            });
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Collections.Generic;
@@ -35,6 +36,45 @@ namespace Flap.Tests
                 Assert.Equal(house.MaxHitPoints, d.Flap.Dragon.Score);
                 Assert.Single((GroundExplosion[])d.Field(d.Flap, "_explosion"), e => e.IsAlive);
             });
+        }
+
+        [Fact]
+        public void ABombTouchingTwoTargetsOrTwoSnakeSectionsHitsOnce()
+        {
+            GameDriver.Run(d =>
+            {
+                StartLevel1(d);
+                Bomb bomb = ((Bomb[])d.Field(d.Flap.Dragon, "_bombs"))[0];
+                List<Gryphon> pair = null;
+                Snake snake = null;
+                d.OnGameThread(() => { pair = d.Flap.Background.createGryphon(); snake = d.Flap.Background.createSnake(); });
+                d.OnGameThread(() =>
+                {
+                    pair.ForEach(g => g.Position = new Vector2(400, 100));
+                    snake.Position = new Vector2(800, 150);
+                });
+                d.OnGameThread(() => bomb.fire(new Vector2(400 + 40 - 85, 100 + 16 - 32)));
+                d.Frames(1);
+                Assert.Single(pair, g => g.HitPoints < g.MaxHitPoints);
+
+                snake.HitPoints = 100;
+                List<Snake.Section> sections = (List<Snake.Section>)d.Field(snake, "_section");
+                d.OnGameThread(() =>
+                {
+                    // A 32 pixel box centred between two neighbouring sections touches both.
+                    Rectangle a = Box(snake.Position + sections[1].offset(), sections[1].Texture);
+                    Rectangle b = Box(snake.Position + sections[2].offset(), sections[2].Texture);
+                    Vector2 centre = new Vector2(Math.Max(a.Left, b.Left) + Math.Min(a.Right, b.Right), Math.Max(a.Top, b.Top) + Math.Min(a.Bottom, b.Bottom)) / 2;
+                    bomb.fire(centre - new Vector2(16 + 85, 16 + 32));
+                });
+                d.Frames(1);
+                Assert.Equal(100 - bomb.Damage(), snake.HitPoints);
+            });
+        }
+
+        private static Rectangle Box(Vector2 position, Microsoft.Xna.Framework.Graphics.Texture2D texture)
+        {
+            return new Rectangle((int)position.X, (int)position.Y, texture.Width, texture.Height);
         }
 
         [Fact]

@@ -16,5 +16,21 @@ namespace Flap.Tests
                 Assert.Equal(MediaState.Playing, MediaPlayer.State);
             });
         }
+
+        [Fact]
+        public void ATextureAskedForAgainAfterItsReferenceIsRemovedIsLoadedAfresh()
+        {
+            GameDriver.Run(d =>
+            {
+                bool disposed = true;
+                d.StartScreenToMainMenu();
+                d.OnGameThread(() =>
+                {
+                    TextureManager.Instance().removeReference("textures/earth_power");
+                    disposed = TextureManager.Instance().texture("textures/earth_power").IsDisposed;
+                });
+                Assert.False(disposed);
+            });
+        }
     }
 }
