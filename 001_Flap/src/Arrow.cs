@@ -324,7 +324,7 @@ namespace Flap
             _generator = state.Generator;
 
             _speedFactor = state.SpeedFactor;
-            float speed = 384.0f;
+            float speed = 384.0f * _speedFactor;
 
             // dist is computed but not read in the shown code.
             float dist = (float)(target.X - start.X);
@@ -334,8 +334,7 @@ namespace Flap
 
             this.Origin = new Vector2((float)SPRITE_WIDTH_DIV_2, (float)SPRITE_HEIGHT_DIV_2);
 
-            // Initial speed is a fixed 384 units per second along the aim angle; _speedFactor is
-            // stored but not applied here.
+            // Initial speed is 384 units per second along the aim angle, scaled by _speedFactor.
             Vector2 velocity = new Vector2(speed * (float)Math.Cos(z),
                                            speed * (float)Math.Sin(z));
             this.Velocity = velocity;

@@ -223,7 +223,7 @@ namespace Flap
             {
                 _shieldRemaining ++;
                 _nextUpdateTime = gameTime.TotalGameTime + TimeSpan.FromSeconds(0.25);
-                if(_shieldRemaining < 0)
+                if(_shieldRemaining <= 0)
                 {
                     _twinklePE.Disable();
                 }

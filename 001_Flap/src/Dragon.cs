@@ -106,6 +106,14 @@ namespace Flap
             setScore(0);
             _lives = Engine.Settings.StartingLives;
             _previousState = GamePad.GetState(_player);
+            // The previous game's bombs leave the components before their pool is replaced.
+            if (_bombs != null)
+            {
+                foreach (Bomb item in _bombs)
+                {
+                    Engine.Components.Remove(item);
+                }
+            }
             // Bombs form one fixed pool created per game; firing reuses a slot whose bomb is not
             // alive, so at most 25 bombs are ever in flight.
             _bombs = new Bomb[MAX_BOMBS];

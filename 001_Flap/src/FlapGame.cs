@@ -609,8 +609,8 @@ namespace Flap
             // guide while it is visible throws.
             if (Gamer.SignedInGamers.Count == 0)
             {
-                // This handler is added on every entry to the main menu while nobody is signed in,
-                // so repeated visits can subscribe it more than once.
+                // Removed first, so repeated visits while nobody is signed in subscribe it once.
+                SignedInGamer.SignedIn -= new EventHandler<SignedInEventArgs>(SignedInGamer_SignedIn);
                 SignedInGamer.SignedIn += new EventHandler<SignedInEventArgs>(SignedInGamer_SignedIn);
                 try
                 {

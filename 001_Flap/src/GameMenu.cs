@@ -101,13 +101,13 @@ namespace Flap
             this._topRight = new Rectangle(this._background.Width - 7, 0, 7, 7);
             this._bottomLeft = new Rectangle(0, this._background.Height - 7, 7, 7);
             this._bottomRight = new Rectangle(this._background.Width - 7, this._background.Height - 7, 7, 7);
-            // The centre and edge cuts start at 8 and are 14 pixels shorter than the texture, so
+            // The centre and edge cuts start at 7 and are 14 pixels shorter than the texture, so
             // they stay clear of the corner pixels.
-            this._middleRectangle = new Rectangle(8, 8, this._background.Width - 14, this._background.Height - 14);
-            this._topEdge = new Rectangle(8, 0, this._background.Width - 14, 7);
-            this._bottomEdge = new Rectangle(8, this._background.Height - 7, this._background.Width - 14, 7);
-            this._leftEdge = new Rectangle(0, 8, 7, this._background.Height - 14);
-            this._rightEdge = new Rectangle(this._background.Width - 7, 8, 7, this._background.Height - 14);
+            this._middleRectangle = new Rectangle(7, 7, this._background.Width - 14, this._background.Height - 14);
+            this._topEdge = new Rectangle(7, 0, this._background.Width - 14, 7);
+            this._bottomEdge = new Rectangle(7, this._background.Height - 7, this._background.Width - 14, 7);
+            this._leftEdge = new Rectangle(0, 7, 7, this._background.Height - 14);
+            this._rightEdge = new Rectangle(this._background.Width - 7, 7, 7, this._background.Height - 14);
 
             this._icon = new List<Texture2D>(this._settings.Option.Count);
             List<FlapSettings.MenuSettings.MenuOption> removeList = new List<FlapSettings.MenuSettings.MenuOption>(2);
@@ -208,6 +208,13 @@ namespace Flap
                 if (option.CheckTrialModeBeforeDisplay)
                 {
                     if (!_engine.IsTrialMode)
+                    {
+                        validOption = false;
+                    }
+                }
+                if (option.CheckNotTrialModeBeforeDisplay)
+                {
+                    if (_engine.IsTrialMode)
                     {
                         validOption = false;
                     }

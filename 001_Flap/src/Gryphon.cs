@@ -98,7 +98,7 @@ namespace Flap
                 _shieldRemaining++;
                 _nextUpdateTime = gameTime.TotalGameTime + TimeSpan.FromSeconds(0.25f);
 
-                if (_shieldRemaining < 0)
+                if (_shieldRemaining <= 0)
                 {
                     _twinklePE.Disable();
                 }

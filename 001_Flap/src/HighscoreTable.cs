@@ -49,15 +49,15 @@ namespace Flap
             _bottomRight = new Rectangle(_background.Width - 7, _background.Height - 7, 7, 7);
 
             // Middle
-            _middleRectangle = new Rectangle(8, 8, _background.Width - 14, _background.Height - 14);
+            _middleRectangle = new Rectangle(7, 7, _background.Width - 14, _background.Height - 14);
 
             // Edges 
-            _topEdge = new Rectangle(8, 0, _background.Width - 14, 7);
-            // Edge sources start at 8 and span Width - 14, so for a 32-wide texture they cover
-            // columns 8 to 25.
-            _bottomEdge = new Rectangle(8, _background.Height - 7, _background.Width - 14, 7);
-            _leftEdge = new Rectangle(0, 8, 7, _background.Height - 14);
-            _rightEdge = new Rectangle(_background.Width - 7, 8, 7, _background.Height - 14);
+            _topEdge = new Rectangle(7, 0, _background.Width - 14, 7);
+            // Edge sources start at 7 and span Width - 14, so for a 32-wide texture they cover
+            // columns 7 to 24.
+            _bottomEdge = new Rectangle(7, _background.Height - 7, _background.Width - 14, 7);
+            _leftEdge = new Rectangle(0, 7, 7, _background.Height - 14);
+            _rightEdge = new Rectangle(_background.Width - 7, 7, 7, _background.Height - 14);
 
             List<FlapSettings.MenuSettings.MenuOption> options = new List<FlapSettings.MenuSettings.MenuOption>(2);
 
@@ -143,8 +143,9 @@ namespace Flap
                 {
                     Color theColour = Color.White;
                
-                    // A texture that fails to load or settings that throw skip only that entry;
-                    // the line advance below still runs.
+                    // A texture that fails to load or settings that throw skip only that entry; the
+                    // cursor goes back to the left margin and the line advance below still runs.
+                    float left = trackingVector.X;
                     try
                     {
                         Texture2D theTexture = TextureManager.Instance().texture(entry.Settings.Texture);
@@ -157,7 +158,7 @@ namespace Flap
                     }
                     catch (Exception)
                     {
-
+                        trackingVector.X = left;
                     }
                     
                         // Moves past the description line, so every entry uses two lines even when
@@ -324,13 +325,13 @@ namespace Flap
             _bottomRight = new Rectangle(_background.Width - 7, _background.Height - 7, 7, 7);
 
             // Middle
-            _middleRectangle = new Rectangle(8, 8, _background.Width - 14, _background.Height - 14);
+            _middleRectangle = new Rectangle(7, 7, _background.Width - 14, _background.Height - 14);
 
             // Edges 
-            _topEdge = new Rectangle(8, 0, _background.Width - 14, 7);
-            _bottomEdge = new Rectangle(8, _background.Height - 7, _background.Width - 14, 7);
-            _leftEdge = new Rectangle(0, 8, 7, _background.Height - 14);
-            _rightEdge = new Rectangle(_background.Width - 7, 8, 7, _background.Height - 14);
+            _topEdge = new Rectangle(7, 0, _background.Width - 14, 7);
+            _bottomEdge = new Rectangle(7, _background.Height - 7, _background.Width - 14, 7);
+            _leftEdge = new Rectangle(0, 7, 7, _background.Height - 14);
+            _rightEdge = new Rectangle(_background.Width - 7, 7, 7, _background.Height - 14);
 
             List<FlapSettings.MenuSettings.MenuOption> options = new List<FlapSettings.MenuSettings.MenuOption>(2);
 

@@ -213,7 +213,7 @@ namespace Flap
                                     (float)Math.Sin(direction) * directionSpeed),
                         _settings.Force,
                         (float)(_settings.StartScaleValue +                              _engine.random().NextDouble() * _settings.StartScaleValueRandomness),
-                        (float)(_settings.EndScaleValue +                                _engine.random().NextDouble() * _settings.EndScaleValue),
+                        (float)(_settings.EndScaleValue +                                _engine.random().NextDouble() * _settings.EndScaleValueRandomness),
                         _settings.StartColor,
                         _settings.EndColor,
                         TimeSpan.FromSeconds(_settings.LifeTime.TotalSeconds +          _engine.random().NextDouble() * _settings.LifeTimeRandomness),

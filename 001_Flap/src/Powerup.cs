@@ -433,7 +433,7 @@ namespace Flap
                 }
                 else if (hky)
                 {
-                    spriteBatch.Draw(_buttonHotKeyY, new Vector2(expiredAreaDest.Center.X - _buttonHotKeyY.Width, expiredAreaDest.Bottom), Color.White);
+                    spriteBatch.Draw(_buttonHotKeyY, new Vector2(expiredAreaDest.Center.X - _buttonHotKeyY.Width / 2, expiredAreaDest.Bottom), Color.White);
                 }
 
                 spriteBatch.End();

@@ -486,12 +486,10 @@ namespace Flap
                         flip = SpriteEffects.FlipVertically;
                     }
 
-                    // Every section is tinted with the base section's colour, so the per-section
-                    // colours set above only take effect through _section[0].
                     _spriteBatch.Draw(section.Texture,
                                           Position + section.offset(),
                                           null,
-                                          _section[0].Colour(),
+                                          section.Colour(),
                                           r,
                                           section.Origin,
                                           1.0f,
@@ -515,6 +513,11 @@ namespace Flap
             _headTexture = null;
             _sectionTexture = null;
             _baseTexture = null;
+            // A snake that dies as its level is cleaned up is disposed twice.
+            if (_spriteBatch != null)
+            {
+                _spriteBatch.Dispose();
+            }
             _spriteBatch = null;
             foreach ( Section section in _section )
             {
