@@ -108,6 +108,7 @@ namespace Flap.Tests
                         }
                     }
                 });
+                // The sail is drawn at its offset (48, 48) less its origin (8, 0): x 40 to 56, y 48 on.
                 Assert.NotEqual(plain[100 * 64 + 48], shielded[100 * 64 + 48]);
             });
         }

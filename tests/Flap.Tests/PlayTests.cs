@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
@@ -72,7 +73,7 @@ namespace Flap.Tests
             });
         }
 
-        private static Rectangle Box(Vector2 position, Microsoft.Xna.Framework.Graphics.Texture2D texture)
+        private static Rectangle Box(Vector2 position, Texture2D texture)
         {
             return new Rectangle((int)position.X, (int)position.Y, texture.Width, texture.Height);
         }
