@@ -997,7 +997,7 @@ namespace Flap
         /// The rank value is cast straight to Gryphon.MilitaryRank, so the two enums must keep
         /// matching values.
         /// </summary>
-        internal Gryphon createGryphon(Vector2 Position, FlapSettings.KnightSettings.GryphonRank mobile)
+        internal Gryphon createGryphon(Vector2 Position, FlapSettings.KnightSettings.GryphonRank rank)
         {
             Vector2 toDragon = new Vector2(Position.X, Height((int)(_sourceX + Position.X)));
             Vector2 outFrom = new Vector2(-128, 0);
@@ -1007,7 +1007,7 @@ namespace Flap
             bool ignoreShield;
             string arrowTexture;
             string fireSound;
-            Gryphon.MilitaryRank startingRank = (Gryphon.MilitaryRank)mobile;
+            Gryphon.MilitaryRank startingRank = (Gryphon.MilitaryRank)rank;
             setupGryphonParameters(
                 startingRank, 
                 ref toDragon, 
@@ -1194,13 +1194,13 @@ namespace Flap
             bool ignoreShield, 
             string overrideTexture,
             string fireSound,
-            Vector2 loc1)
+            Vector2 position)
         {
             Gryphon gryphon = new Gryphon(
                 _engine,
                 _gryphonSheet,
                 TextureManager.Instance().normalMapTexture(ks.Texture),
-                loc1,
+                position,
                 _spriteBatch,
                 militaryRank,
                 ks
@@ -1222,7 +1222,7 @@ namespace Flap
             _engine.Components.Add(gryphon);
             _gryphon.Add(gryphon);
             // Gryphons spawned left of the Dragon fly in the reversed direction.
-            if (loc1.X < _engine.Dragon.Position.X)
+            if (position.X < _engine.Dragon.Position.X)
             {
                 gryphon.MotionDirection = Gryphon.Direction.REVERSED;
             }
@@ -1428,7 +1428,7 @@ namespace Flap
             position.Y = height - sourceRectangle.Height;
         }
         /// <summary>
-        /// constrains a spirite to the surface and rotates the sprite 
+        /// constrains a sprite to the surface and rotates the sprite 
         /// accordingly ( depicts an incline )
         /// </summary>
         internal void constrainY(ref Microsoft.Xna.Framework.Vector2 position, ref float rotation, Microsoft.Xna.Framework.Rectangle sourceRectangle)

@@ -276,7 +276,7 @@ namespace Flap
 						if (!IsAlive)
 						{
 							bomb.Dragon.hasKilled(this);
-							setOfBossDieExplosion();
+							setOffBossDieExplosion();
 						}
 					}
 				}
@@ -294,7 +294,7 @@ namespace Flap
 			}
 		}
 
-		private void setOfBossDieExplosion()
+		private void setOffBossDieExplosion()
 		{
 			for (int i = 0; i != 10; i++)
 			{
@@ -376,7 +376,7 @@ namespace Flap
 					{
 						_nextGeneratorUpdateTime[i] = gameTime.TotalGameTime + TimeSpan.FromSeconds(_settings.Generator[i].Delay);
 
-						using (Arrow.ArrowState q = new Arrow.ArrowState
+						using (Arrow.ArrowState state = new Arrow.ArrowState
 						{
 							Flaming = Arrow.FlamingState.GENERATOR,
 							Gravity = Arrow.GravityAffected.FALLS_TO_EARTH,
@@ -386,7 +386,7 @@ namespace Flap
 							Generator = _settings.Generator[i]
 						})
 						{
-							Engine.fireArrow(Position + _settings.Generator[i].Position, q);
+							Engine.fireArrow(Position + _settings.Generator[i].Position, state);
 						}
 					}
 				}

@@ -272,10 +272,10 @@ namespace Flap
             // or null when every slot in the range is alive; callers must handle null.
             for (int i = startindex; i != maxToAbort; ++i)
             {
-                var temp = _bombs[i];
-                if (!temp.IsAlive)
+                var candidate = _bombs[i];
+                if (!candidate.IsAlive)
                 {
-                    b = temp;
+                    b = candidate;
                     break;
                 }
             }
@@ -305,13 +305,13 @@ namespace Flap
         {
             // Dragon's fire uses only slots 16 to 19, so it keeps at most four of these bombs
             // alive and never competes with normal fire.
-            var temp = bombToFire(16, MAX_DRAGONS_FIRE_BOMBS);
-            if (temp != null)
+            var b = bombToFire(16, MAX_DRAGONS_FIRE_BOMBS);
+            if (b != null)
             {
-                temp.activateDragonsBreathParticleEmitters();
-                temp.Origin = Vector2.Zero;
-                temp.fire(Position, new Vector2(512.0f, 0));
-                temp.GravityAffected = false;
+                b.activateDragonsBreathParticleEmitters();
+                b.Origin = Vector2.Zero;
+                b.fire(Position, new Vector2(512.0f, 0));
+                b.GravityAffected = false;
             }
         }
 
@@ -320,8 +320,8 @@ namespace Flap
             int amount = 8;
             // Arrows flagged IgnoreShield, and fireballs, always pass the shield; a flaming arrow
             // adds 16 shield frames instead of 8.
-            bool temp = !a.IgnoreShield;
-            if (temp)
+            bool shielded = !a.IgnoreShield;
+            if (shielded)
             {
 
                 switch (a.Flaming)
@@ -334,11 +334,11 @@ namespace Flap
                         incrementShieldFrames(amount);
                         break;
                     case Arrow.FlamingState.FIREBALL:
-                        temp = false;
+                        shielded = false;
                         break;
                 }
             }
-            return temp;
+            return shielded;
         }
 
         public void powerupHitPoints()
@@ -535,20 +535,20 @@ namespace Flap
 
         private void movePowerupSelection(int p)
         {
-            int temp = _selectedPowerup + p;
+            int index = _selectedPowerup + p;
             // The selection wraps at both ends; with an empty list nothing is selected and no
             // sound plays.
-            if (temp >= _availablePowerup.Count)
+            if (index >= _availablePowerup.Count)
             {
-                temp = 0;
+                index = 0;
             }
-            if (temp < 0)
+            if (index < 0)
             {
-                temp = _availablePowerup.Count - 1;
+                index = _availablePowerup.Count - 1;
             }
-            if (temp > -1 && temp < _availablePowerup.Count)
+            if (index > -1 && index < _availablePowerup.Count)
             {
-                selectPowerup(temp);
+                selectPowerup(index);
                 SoundManager.Instance().PlaySound("menu_highlight");
             }
         }
@@ -599,7 +599,7 @@ namespace Flap
 
         internal bool hasCollided(Arrow arrow)
         {
-            bool temp = false;
+            bool collided = false;
             // The arrow's centre is taken as 8 pixels in from its corner on each axis, then tested
             // against the full sprite box.
             float centrX = arrow.Position.X + 8.0f;
@@ -632,9 +632,9 @@ namespace Flap
                 }
                 // The flash plays even when the shield blocks the hit.
                 Engine.setOffFlash(new Vector2(centrX, centrY));
-                temp = true;
+                collided = true;
             }
-            return temp;
+            return collided;
         }
 
         private void vibrateController()
@@ -646,7 +646,7 @@ namespace Flap
 
         internal bool hasCollided(ManaSprite ms)
         {
-            bool temp = false;
+            bool collided = false;
             // Only the centre of the mana sprite has to fall inside the dragon's box to collect
             // it.
             float centrX = ms.Position.X + (ms.width() / 2.0f);
@@ -671,9 +671,9 @@ namespace Flap
                     addHitPoints(ms.Value);
                 }
                 
-                temp = true;
+                collided = true;
             }
-            return temp;
+            return collided;
         }
 
         internal void hasKilled(Actor a)
@@ -721,7 +721,7 @@ namespace Flap
 
         internal bool hasCollided(Particle particle)
         {
-            bool temp = false;
+            bool collided = false;
             float centrX = particle.Position.X + particle.Width/2.0f;
             float centrY = particle.Position.Y + particle.Height/2.0f;
             if (centrX > this.Position.X
@@ -741,7 +741,7 @@ namespace Flap
                     vibrateController();
                 }
                 Engine.setOffFlash(new Vector2(centrX, centrY));
-                temp = true;
+                collided = true;
             }
 
             // Any live bomb touching the particle explodes and drops one mana sprite; only the
@@ -757,10 +757,10 @@ namespace Flap
                 item.doCollision(Bomb.CollisionExplosion.GROUND);
 
                 Engine.Background.createManaSprite(new Vector2(centrX, centrY), 1, ManaSprite.ManaSpriteType.MANA);
-                temp = true;
+                collided = true;
                 break;
             }
-            return temp;
+            return collided;
         }
 
         public override void Draw(GameTime gameTime)
@@ -788,12 +788,12 @@ namespace Flap
         {
             if (!IsAlive)
                 return Color.White;
-            float temp = hitPointRatio();
+            float ratio = hitPointRatio();
             // Above 20% health the colour is plain white; at or below it the sprite fades toward
             // black, for example 10% health gives a colour 10% of the way from black to white.
-            if (temp > 0.2)
+            if (ratio > 0.2)
                 return Color.White;
-            return Color.Lerp(Color.Black, Color.White, temp);
+            return Color.Lerp(Color.Black, Color.White, ratio);
         } 
 
         public void superSpeed()

@@ -696,15 +696,15 @@ namespace Flap
             if ((state == null) || (!state.IsCompleted))
                 return;
 
-            FlapGame bg = (FlapGame)state.AsyncState;
-            bg._storageDevice = StorageDevice.EndShowSelector(state);
+            FlapGame game = (FlapGame)state.AsyncState;
+            game._storageDevice = StorageDevice.EndShowSelector(state);
 
             // Open a storage container
             StorageContainer container = null;
             try
             {
                 // Open Storage Container
-                container = OpenContainer(bg._storageDevice, "flapxna");
+                container = OpenContainer(game._storageDevice, "flapxna");
                 string fileName = "options.sav";
                 // On first run there is no options file, so the current volumes stay as they are.
                 if (container.FileExists(fileName))
@@ -734,8 +734,8 @@ namespace Flap
 
             // This is outside the try, so the menus get a table even when reading options fails.
             // highscoreTable returns an empty table when nothing can be read.
-            HighscoreTable.CompleteScoreRecord table = bg.highscoreTable();
-            bg.setMenuHighscoreTable(table);
+            HighscoreTable.CompleteScoreRecord table = game.highscoreTable();
+            game.setMenuHighscoreTable(table);
         }
 
         public void exitGame()
@@ -992,9 +992,9 @@ namespace Flap
             }
             fireArrow(start, target, state);
         }
-        internal Vector2 fireAt(Vector2 vector2, int x, int y)
+        internal Vector2 fireAt(Vector2 position, int width, int height)
         {
-            return new Vector2(vector2.X + (x / 2), vector2.Y + (y / 2));
+            return new Vector2(position.X + (width / 2), position.Y + (height / 2));
         }
 
         public void displayMenu(State state)

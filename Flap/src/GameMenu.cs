@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
-using Flap;
 
 namespace Flap
 {
@@ -310,7 +309,7 @@ namespace Flap
             Vector2 topLeft = new Vector2(m.X + spacer.X, m.Y + spacer.Y);
             int index = 0;
             Color fontColor;
-            bool salePriceAllowed;
+            bool levelNotAttained;
             foreach (FlapSettings.MenuSettings.MenuOption option in this._settings.Option)
             {
                 validOption = true;
@@ -338,9 +337,9 @@ namespace Flap
                         // Selectable and Disabled are rewritten here during drawing, so navigation
                         // sees them only after a Draw has run. This path reads _table, which
                         // exists only when RenderHighscoreTable is set.
-                        salePriceAllowed = !this._table.checkPlayerHasAttained(option.CheckLevelAttainedForDisableOnDisplay);
+                        levelNotAttained = !this._table.checkPlayerHasAttained(option.CheckLevelAttainedForDisableOnDisplay);
 
-                        if (salePriceAllowed == true)
+                        if (levelNotAttained == true)
                         {
                             fontColor = Color.DarkGray;
                             option.Selectable = false;
@@ -457,7 +456,7 @@ namespace Flap
                     SoundManager.Instance().PlaySound("menu_select");
                 }
             }
-            else if (this.buttonJustPressed(gps, Buttons.B) == true)
+            else if (this.buttonJustReleased(gps, Buttons.B) == true)
             {
                 // All options are checked, so if several carry this flag the last one becomes the
                 // selection.
@@ -473,7 +472,7 @@ namespace Flap
                     index++;
                 }
             }
-            else if (this.buttonJustPressed(gps, Buttons.Y) == true)
+            else if (this.buttonJustReleased(gps, Buttons.Y) == true)
             {
                 int index = 0;
                 foreach (FlapSettings.MenuSettings.MenuOption option in this._settings.Option)
@@ -487,7 +486,7 @@ namespace Flap
                     index++;
                 }
             }
-            else if (this.buttonJustPressed(gps, Buttons.X) == true)
+            else if (this.buttonJustReleased(gps, Buttons.X) == true)
             {
                 int index = 0;
                 foreach (FlapSettings.MenuSettings.MenuOption option in this._settings.Option)
@@ -632,14 +631,14 @@ namespace Flap
         }
 
         /// <summary>
-        /// Determines whether the passed button was just pressed.
+        /// Determines whether the passed button was just released.
         /// </summary>
         /// <param name="gps">The gamepad state.</param>
         /// <param name="buttons">The buttons.</param>
         /// <returns>
-        /// 	<c>true</c> if [was just pressed] [the specified gps]; otherwise, <c>false</c>.
+        /// 	<c>true</c> if [was just released] [the specified gps]; otherwise, <c>false</c>.
         /// </returns>
-        private bool buttonJustPressed(GamePadState gps, Buttons buttons)
+        private bool buttonJustReleased(GamePadState gps, Buttons buttons)
         {
             // Returns true on the frame the button goes from down to up, using slot One's previous
             // state.

@@ -236,9 +236,9 @@ namespace Flap
             /// Adds a finished game. The table is sorted and trimmed to ten, and the per-player
             /// best score and best level lists are updated.
             /// </summary>
-            internal void AddSortTrim(ScoreRecord tgs)
+            internal void AddSortTrim(ScoreRecord record)
             {
-                _scoreLine.Add(tgs);
+                _scoreLine.Add(record);
                 // List.Sort is not stable, so the order among equal scores is not guaranteed.
                 _scoreLine.Sort(new ScoreRecordComparer());
                 // Only one record is removed, which keeps the list at ten as long as it held at
@@ -252,17 +252,17 @@ namespace Flap
                 // and may be replaced.
                 for (var index = 0; index != _playerScoreEntry.Count; index++)
                 {
-                    ScoreRecord _temp = _playerScoreEntry[index];
-                    if (_temp.Name == tgs.Name)
+                    ScoreRecord entry = _playerScoreEntry[index];
+                    if (entry.Name == record.Name)
                     {
-                        if (tgs.Score > _temp.Score)
-                            _playerScoreEntry[index] = tgs;
+                        if (record.Score > entry.Score)
+                            _playerScoreEntry[index] = record;
                         found = true;
                     }
 
                 }
                 if (!found)
-                    _playerScoreEntry.Add(tgs);
+                    _playerScoreEntry.Add(record);
 
                  // Reset so the level search tracks its own match apart from the score search.
                  found=false;
@@ -270,18 +270,18 @@ namespace Flap
                 
                 for (int index =0; index != _playerLevelEntry.Count; index++)
                 {
-                    ScoreRecord _temp = _playerLevelEntry[index];
-                    if (_temp.Name == tgs.Name)
+                    ScoreRecord entry = _playerLevelEntry[index];
+                    if (entry.Name == record.Name)
                     {
                         // Replaced only on a strictly higher level; a tie keeps the earlier
                         // record.
-                        if (tgs.Level > _temp.Level)
-                            _playerLevelEntry[index] = tgs;
+                        if (record.Level > entry.Level)
+                            _playerLevelEntry[index] = record;
                         found = true;
                     }
                 }
                 if (!found)
-                    _playerLevelEntry.Add(tgs);
+                    _playerLevelEntry.Add(record);
             }
         }
 
@@ -291,14 +291,14 @@ namespace Flap
         /// </summary>
         public bool checkPlayerHasAttained(int l)
         {
-            string thename = _engine.gamerTag();
+            string gamerTag = _engine.gamerTag();
 
-            for (var index2 = 0; index2 != _score._playerLevelEntry.Count; index2++)
+            for (var index = 0; index != _score._playerLevelEntry.Count; index++)
             {
-                ScoreRecord tgs = _score._playerLevelEntry[index2];
-                if (tgs.Name == thename)
+                ScoreRecord record = _score._playerLevelEntry[index];
+                if (record.Name == gamerTag)
                 {
-                    return tgs.Level >= l;
+                    return record.Level >= l;
                 }
             }
             return false;
@@ -437,8 +437,8 @@ namespace Flap
             bool dirty = false;
             for (var index = 0; index != outString.Length; index++)
             {
-                var testme = outStrings[index];
-                if (!font.Characters.Contains(testme))
+                var character = outStrings[index];
+                if (!font.Characters.Contains(character))
                 {
                     outStrings[index] = ' ';
                     dirty = true;

@@ -68,7 +68,7 @@ namespace Flap
         public void Render(SpriteBatch sp)
         {
             sp.Draw(_texture, _position, null, 
-                Color.Lerp(Color.White, Color.Blue, this.scale()),
+                Color.Lerp(Color.White, Color.Blue, this.valueRatio()),
                 _rotation, _origin, _scale, SpriteEffects.None, 0);
         }
 
@@ -123,7 +123,7 @@ namespace Flap
             return true;
         }
 
-        private float scale()
+        private float valueRatio()
         {
             // Used as the blue tint amount in Render, so the sprite grows bluer as its value
             // approaches the maximum.

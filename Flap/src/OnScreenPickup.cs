@@ -88,7 +88,7 @@ namespace Flap
             return alive;
         }
 
-        private float scale()
+        private float valueRatio()
         {
             return _value / _engine.Settings.MaxManaSpriteValue;
         }

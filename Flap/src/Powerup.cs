@@ -357,13 +357,13 @@ namespace Flap
         internal void Render(SpriteBatch spriteBatch, Vector2 pos)
         {
             float percentSpent = 1.0f;
-            Texture2D butt = _button;
+            Texture2D buttonTexture = _button;
             if (IsAffordable())
             {
-                butt = _buttonNotSelectedAffordable;
+                buttonTexture = _buttonNotSelectedAffordable;
                 if(Selected)
                 {
-                    butt = _buttonSelectedAffordable;
+                    buttonTexture = _buttonSelectedAffordable;
                     _r += 0.1f;
                 }
             }
@@ -395,13 +395,13 @@ namespace Flap
                 percentSpent = 1.0f - (float)(_timeLeft).TotalSeconds / (float)effectiveDuration().TotalSeconds;
                 // The empty texture fills the top spent part, and the active texture fills the
                 // rest below it.
-                Rectangle normalAreaSource = new Rectangle(0, 0, butt.Width, (int)(butt.Height * percentSpent));
-                Rectangle expiredAreaSource = new Rectangle(0, normalAreaSource.Height, butt.Width, butt.Height - normalAreaSource.Height);
+                Rectangle normalAreaSource = new Rectangle(0, 0, buttonTexture.Width, (int)(buttonTexture.Height * percentSpent));
+                Rectangle expiredAreaSource = new Rectangle(0, normalAreaSource.Height, buttonTexture.Width, buttonTexture.Height - normalAreaSource.Height);
                 Rectangle normalAreaDest = new Rectangle((int)pos.X, (int)pos.Y,
-                    (int)((float)butt.Width * dimen),
-                    (int)((float)butt.Height* percentSpent * dimen));
+                    (int)((float)buttonTexture.Width * dimen),
+                    (int)((float)buttonTexture.Height* percentSpent * dimen));
                 Rectangle expiredAreaDest = new Rectangle((int)pos.X, (int)(pos.Y + normalAreaSource.Height * dimen),
-                    (int)((float)butt.Width * dimen),
+                    (int)((float)buttonTexture.Width * dimen),
                     (int)(dimen * expiredAreaSource.Height));
                 Rectangle icon = new Rectangle((int)pos.X, (int)(pos.Y + 16 * dimen),
                     (int)((float)_icon.Width * dimen),
@@ -418,20 +418,20 @@ namespace Flap
                     spriteBatch.Draw(_buttonSelected, new Vector2(pos.X + _icon.Width / 2 - _buttonSelected.Width / 2, pos.Y), Color.White);
                 }
 
-                bool hk = IsBound && !IsActive && IsAffordable();
-                bool hky = IsHotKeyY;
+                bool isHotKeyBound = IsBound && !IsActive && IsAffordable();
+                bool isHotKeyY = IsHotKeyY;
 
-                if (hk && hky)
+                if (isHotKeyBound && isHotKeyY)
                 {
                     spriteBatch.Draw(boundButtonTexture(), new Vector2(pos.X, expiredAreaDest.Bottom), Color.White);
                     spriteBatch.Draw(_buttonHotKeyY, new Vector2(normalAreaDest.Right - _buttonHotKeyY.Width / 2, expiredAreaDest.Bottom), Color.White);
-                } else if (hk)
+                } else if (isHotKeyBound)
                 {
                     spriteBatch.Draw(boundButtonTexture(),
                         new Vector2(expiredAreaDest.Center.X - _buttonHotKeyB.Width / 2, expiredAreaDest.Bottom),
                         Color.White);
                 }
-                else if (hky)
+                else if (isHotKeyY)
                 {
                     spriteBatch.Draw(_buttonHotKeyY, new Vector2(expiredAreaDest.Center.X - _buttonHotKeyY.Width / 2, expiredAreaDest.Bottom), Color.White);
                 }
@@ -447,13 +447,13 @@ namespace Flap
                 // once mana covers it. 30 mana against a cost of 40 gives 0.25 of the bottle
                 // empty.
                 percentSpent = MathHelper.Max(0f, 1f - (float)_dragon.Mana / (float)_cost);
-                Rectangle normalAreaSource = new Rectangle(0, 0, butt.Width, (int)(butt.Height * percentSpent));
-                Rectangle expiredAreaSource = new Rectangle(0, normalAreaSource.Height, butt.Width, butt.Height - normalAreaSource.Height);
+                Rectangle normalAreaSource = new Rectangle(0, 0, buttonTexture.Width, (int)(buttonTexture.Height * percentSpent));
+                Rectangle expiredAreaSource = new Rectangle(0, normalAreaSource.Height, buttonTexture.Width, buttonTexture.Height - normalAreaSource.Height);
                 Rectangle normalAreaDest = new Rectangle((int)pos.X, (int)pos.Y,
-                    (int)((float)butt.Width * dimen),
-                    (int)((float)butt.Height * percentSpent * dimen));
+                    (int)((float)buttonTexture.Width * dimen),
+                    (int)((float)buttonTexture.Height * percentSpent * dimen));
                 Rectangle expiredAreaDest = new Rectangle((int)pos.X, (int)(pos.Y + normalAreaSource.Height * dimen),
-                    (int)((float)butt.Width * dimen),
+                    (int)((float)buttonTexture.Width * dimen),
                     (int)(dimen * expiredAreaSource.Height));
                 Rectangle icon = new Rectangle((int)pos.X, (int)(pos.Y + 16 * dimen),
                     (int)((float)_icon.Width * dimen),
@@ -486,21 +486,21 @@ namespace Flap
                     spriteBatch.Draw(_buttonSelected, new Vector2(pos.X + _icon.Width / 2 - _buttonSelected.Width / 2, pos.Y), Color.White);
                 }
 
-                bool hk = IsBound && !IsActive && IsAffordable();
-                bool hky = IsHotKeyY;
+                bool isHotKeyBound = IsBound && !IsActive && IsAffordable();
+                bool isHotKeyY = IsHotKeyY;
 
-                if (hk && hky)
+                if (isHotKeyBound && isHotKeyY)
                 {
                     spriteBatch.Draw(boundButtonTexture(), new Vector2(pos.X, expiredAreaDest.Bottom), Color.White);
                     spriteBatch.Draw(_buttonHotKeyY, new Vector2(normalAreaDest.Right - _buttonHotKeyY.Width, expiredAreaDest.Bottom), Color.White);
                 }
-                else if (hk)
+                else if (isHotKeyBound)
                 {
                     spriteBatch.Draw(boundButtonTexture(),
                         new Vector2(expiredAreaDest.Center.X - _buttonHotKeyB.Width / 2, expiredAreaDest.Bottom),
                         Color.White);
                 }
-                else if (hky)
+                else if (isHotKeyY)
                 {
                     spriteBatch.Draw(_buttonHotKeyY, new Vector2(expiredAreaDest.Center.X - _buttonHotKeyY.Width / 2, expiredAreaDest.Bottom), Color.White);
                 }

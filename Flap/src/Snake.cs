@@ -36,7 +36,7 @@ namespace Flap
                 _endColor = endC;
                 _lerp = 0.0f;
                 _sinusoidalAngle = sa;
-                setSinsusoidalDelta();
+                setSinusoidalDelta();
                 if (_parent != null)
                 {
                     _parent._child = this;
@@ -47,7 +47,7 @@ namespace Flap
             /// Reverses the sway direction at ±0.1 rad; between those bounds the current delta is
             /// kept, and a start value strictly inside them leaves the delta at zero.
             /// </summary>
-            private void setSinsusoidalDelta()
+            private void setSinusoidalDelta()
             {
                 if ( _sinusoidalAngle <= -0.1 )
                 {
@@ -189,7 +189,7 @@ namespace Flap
                     _child.rotation(_child._rotation + (float)Math.Sin(_sinusoidalAngle));
                 }
                 _sinusoidalAngle += _sinusoidalAngleDelta;
-                setSinsusoidalDelta();
+                setSinusoidalDelta();
             }
 
             public void Dispose()
@@ -258,12 +258,12 @@ namespace Flap
 
         private void buildSnake()
         {
-            float a = -0.5f;
+            float swayAngle = -0.5f;
             // With 4 colours this is -0.25, so each section's starting sway angle is 0.25 higher
             // than its parent's, from -0.5 at the base.
-            float sampleTime = -1.0f / (float)_settings.SegmentColor.Count;
+            float swayStep = -1.0f / (float)_settings.SegmentColor.Count;
             // Requires at least two segment colours; with fewer, index 1 throws.
-            Section prevSection = new Snake.Section(Vector2.Zero, null, _settings.SegmentColor[0].Color, _settings.SegmentColor[1].Color, a); // foot;
+            Section prevSection = new Snake.Section(Vector2.Zero, null, _settings.SegmentColor[0].Color, _settings.SegmentColor[1].Color, swayAngle); // foot;
             prevSection.Origin = new Vector2(0.0f, (float)(_baseTexture.Height / 2));
 
             prevSection.rotationNoBounds(-MathHelper.PiOver2);
@@ -274,15 +274,15 @@ namespace Flap
             // builds Count - 2 middle sections, for Count + 1 sections in all.
             for (int j = 0; (j != _settings.SegmentColor.Count - 2); j++)
             {
-                a -= sampleTime;
-                prevSection = new Snake.Section(Vector2.Zero, prevSection, _settings.SegmentColor[j + 1].Color, _settings.SegmentColor[j + 2].Color, a);
+                swayAngle -= swayStep;
+                prevSection = new Snake.Section(Vector2.Zero, prevSection, _settings.SegmentColor[j + 1].Color, _settings.SegmentColor[j + 2].Color, swayAngle);
                 prevSection.Origin = new Vector2(0.0f, (float)(_sectionTexture.Height / 2));
                 prevSection.rotation(0.0f);
                 prevSection.Texture = _sectionTexture;
                 _section.Add(prevSection);
             }
-            a -= sampleTime;
-            prevSection = new Snake.Section(Vector2.Zero, prevSection, _settings.SegmentColor[0].Color, _settings.SegmentColor[0].Color, a);
+            swayAngle -= swayStep;
+            prevSection = new Snake.Section(Vector2.Zero, prevSection, _settings.SegmentColor[0].Color, _settings.SegmentColor[0].Color, swayAngle);
             prevSection.Origin = new Vector2(0.0f, (float)(_headTexture.Height / 2));
             prevSection.rotation(0.0f);
             prevSection.Texture = _headTexture;
@@ -323,29 +323,27 @@ namespace Flap
 
         private void doCleverUpdate(GameTime gameTime)
         {
-            Section head = _section[0];
-            Section tail = _section[_section.Count - 1];
-            // The local names are swapped against the parameters: the head section is passed as
-            // the walk start and the base as the reference point.
-            moveSectionTowards(ref tail, ref head, Engine.Dragon.CentrePosition);
+            Section tail = _section[0];
+            Section head = _section[_section.Count - 1];
+            moveSectionTowards(ref head, ref tail, Engine.Dragon.CentrePosition);
         }
 
-        private void moveSectionTowards(ref Section base_head, ref Section tail, Vector2 vector2)
+        private void moveSectionTowards(ref Section head, ref Section tail, Vector2 destination)
         {
             Section pSection = tail;
 
             while ( pSection != null )
             {
-                Vector2 s = base_head.position(this.Position);
-                Vector2 target = vector2 - s;
+                Vector2 headPosition = head.position(this.Position);
+                Vector2 target = destination - headPosition;
 
                 // Trial bend of one degree; if the measured point got no closer to the target, the
                 // reverse correction of two degrees leaves a net one degree the other way.
                 pSection.rotationChildIncrement(-0.017453292f);
 
-                Vector2 test_target = base_head.position(this.Position);
+                Vector2 testPosition = head.position(this.Position);
 
-                if ( (vector2 - test_target).LengthSquared() >= target.LengthSquared() )
+                if ( (destination - testPosition).LengthSquared() >= target.LengthSquared() )
                 {
                     pSection.rotationChildIncrement(0.034906585f);
                 }
@@ -355,7 +353,7 @@ namespace Flap
             }
             // Resets the reference section's own rotation after the walk, undoing the clamped
             // value set by the last child increment.
-            base_head.rotation(0.0f);
+            head.rotation(0.0f);
         }
 
         private void doDumbUpdate(GameTime gameTime)
@@ -501,7 +499,7 @@ namespace Flap
         }
 
         /// <summary>
-        /// Despite the name this sets the base section, which is _section[0], without clamping.
+        /// The tail is the base section, _section[0]; it is set without clamping.
         /// </summary>
         internal void setTailRotation(float r)
         {

@@ -284,9 +284,9 @@ namespace Flap
 					}
 					if (!found && _sfi.Count < _maxInstances)
 					{
-						SoundEffectInstance q = createInstance();
-						q.Play();
-						_sfi.Add(q);
+						SoundEffectInstance instance = createInstance();
+						instance.Play();
+						_sfi.Add(instance);
 					}
 				}
 

@@ -74,7 +74,7 @@ namespace Flap
         }
 
         /// <summary>
-        /// Construct normal maep
+        /// Construct normal map
         /// </summary>
         /// <param name="texturePath"></param>
         /// <returns></returns>
@@ -96,16 +96,16 @@ namespace Flap
         /// <param name="name"></param>
         private void addSafeTexture(string name)
         {
-            Texture2D itexture = null;
+            Texture2D texture = null;
             try
             {
-                itexture = _engine.Content.Load<Texture2D>(name);
+                texture = _engine.Content.Load<Texture2D>(name);
             }
             catch
             {
                 // doesnt matter
             }
-            _texture.Add(name, itexture);
+            _texture.Add(name, texture);
         }
 
         public void Dispose()
