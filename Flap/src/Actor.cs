@@ -352,11 +352,11 @@ namespace Flap {
         }
 
         public void addArrowPort( Vector2 offset, float chancePerSecond, Arrow.FlamingState flaming, Arrow.GravityAffected gravity ) {
-            _arrowPort.Add( new ArrowPort( Engine, offset, chancePerSecond, flaming, gravity ) ); ;
+            _arrowPort.Add( new ArrowPort( Engine, offset, chancePerSecond, flaming, gravity ) );
         }
 
         public void addArrowPort( FlapSettings.BuildingSettings.ArrowPortSettings aps ) {
-            _arrowPort.Add( new ArrowPort( Engine, aps ) ); ;
+            _arrowPort.Add( new ArrowPort( Engine, aps ) );
         }
 
         protected void updateArrowPortOffset( Vector2 offset ){

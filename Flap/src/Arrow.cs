@@ -65,7 +65,7 @@ namespace Flap
                     break;
             }
             // Easy gives 5, Normal 10, Hard 15; the cast truncates toward zero.
-            damage = (int)((float)damage * scale);
+            damage = (int)(damage * scale);
 
             return damage;
         }
@@ -100,7 +100,7 @@ namespace Flap
             }
             // Normal difficulty: FLAMING gives 10 * (1.0 + 1.5) = 25, FIREBALL gives 10 * 3.0 =
             // 30; Easy FLAMING gives 10 * 2.0 = 20; GENERATOR always gives 0.
-            damage = (int)((float)damage * scale);
+            damage = (int)(damage * scale);
             return damage;
         }
 
@@ -289,8 +289,7 @@ namespace Flap
             }
 
             // The sprite is always rotated to face its current direction of travel.
-            float z = (float)Math.Atan2((double)_velocity.Y, (double)_velocity.X);
-            this.Rotation = z;
+            this.Rotation = (float)Math.Atan2(_velocity.Y, _velocity.X);
         }
 
         internal bool hasCollided(Rectangle rectangle)
@@ -326,18 +325,14 @@ namespace Flap
             _speedFactor = state.SpeedFactor;
             float speed = 384.0f * _speedFactor;
 
-            // dist is computed but not read in the shown code.
-            float dist = (float)(target.X - start.X);
-
-            float z = (float)Math.Atan2((double)(target.Y - start.Y), (double)(target.X - start.X));
+            float z = (float)Math.Atan2(target.Y - start.Y, target.X - start.X);
             this.Rotation = z;
 
-            this.Origin = new Vector2((float)SPRITE_WIDTH_DIV_2, (float)SPRITE_HEIGHT_DIV_2);
+            this.Origin = new Vector2(SPRITE_WIDTH_DIV_2, SPRITE_HEIGHT_DIV_2);
 
             // Initial speed is 384 units per second along the aim angle, scaled by _speedFactor.
-            Vector2 velocity = new Vector2(speed * (float)Math.Cos(z),
-                                           speed * (float)Math.Sin(z));
-            this.Velocity = velocity;
+            this.Velocity = new Vector2(speed * (float)Math.Cos(z),
+                                        speed * (float)Math.Sin(z));
 
             _flaming = state.Flaming;
 

@@ -1016,7 +1016,7 @@ namespace Flap
                 out flaming, 
                 out gravity, 
                 out ignoreShield, out arrowTexture, out fireSound);
-            Gryphon gryphon = createGryphon(
+            return createGryphon(
                 startingRank, 
                 ks, 
                 flaming, 
@@ -1025,7 +1025,6 @@ namespace Flap
                 arrowTexture, 
                 fireSound, 
                 toDragon);
-            return gryphon;
         }
         public Snake createSnake()
         {
@@ -1097,7 +1096,7 @@ namespace Flap
         /// </summary>
         private List<Gryphon> createGryphon(Gryphon.MilitaryRank militaryRank)
         {
-            Vector2 toRoof = new Vector2((float)GraphicsDevice.Viewport.Width, (float)(Height((int)_sourceX) - 64 - _gryphonNestOffset));
+            Vector2 toRoof = new Vector2(GraphicsDevice.Viewport.Width, Height((int)_sourceX) - 64 - _gryphonNestOffset);
             Vector2 outFrom = new Vector2(-128, 0);
             FlapSettings.KnightSettings ks;
             FlapSettings.BuildingSettings.ArrowPortSettings.FlamingState flaming;
@@ -1205,11 +1204,10 @@ namespace Flap
                 militaryRank,
                 ks
                 );
-            Vector2 offset = new Vector2(64, 32);
             FlapSettings.BuildingSettings.ArrowPortSettings ap =
                 new FlapSettings.BuildingSettings.ArrowPortSettings()
                 {
-                    Offset = offset,
+                    Offset = new Vector2(64, 32),
                     chanceArrow = ks.chanceArrow,
                     Flaming = flaming,
                     Gravity = gravity,

@@ -50,7 +50,7 @@ namespace Flap
             // An override above zero replaces the scaled damage outright; otherwise the base
             // damage is scaled by the dragon's modifier and truncated, so 10 at a modifier of 1.5
             // gives 15.
-            return((int) ((float) _damage * _dragon.damageModifier()));
+            return((int) (_damage * _dragon.damageModifier()));
         }
 
         public Dragon Dragon
@@ -188,9 +188,7 @@ namespace Flap
                 // the sprite is turned to face its direction of travel.
                 vel = vel + new Vector2(0, SCALE_FACTOR * (float)gt.ElapsedGameTime.TotalSeconds);
                 Velocity = vel;
-                float angle = (float)Math.Atan2(vel.Y, vel.X);
-
-                Rotation = angle;
+                Rotation = (float)Math.Atan2(vel.Y, vel.X);
             }
             else
             {
@@ -214,8 +212,7 @@ namespace Flap
                     vel += diff;
                     Velocity = vel;
 
-                    float angle = (float)Math.Atan2(vel.Y, vel.X);
-                    Rotation = angle;
+                    Rotation = (float)Math.Atan2(vel.Y, vel.X);
                 }
             }
         }
@@ -230,9 +227,7 @@ namespace Flap
             _gravityAffected = true;
 
             Velocity = new Vector2(0, SCALE_FACTOR);
-            float angle = (float)Math.Atan2(Velocity.Y, Velocity.X);
-
-            Rotation = angle;
+            Rotation = (float)Math.Atan2(Velocity.Y, Velocity.X);
 
             this.Origin = new Vector2(SPRITE_WIDTH_DIV_2, SPRITE_HEIGHT_DIV_2);
             
@@ -260,9 +255,7 @@ namespace Flap
             _gravityAffected = true;
 
             Velocity = vel;
-            float angle = (float)Math.Atan2(vel.Y, vel.X);
-
-            Rotation = angle;
+            Rotation = (float)Math.Atan2(vel.Y, vel.X);
 
             this.Origin = new Vector2( SPRITE_WIDTH_DIV_2, SPRITE_HEIGHT_DIV_2 );
 
@@ -342,9 +335,7 @@ namespace Flap
 
             Velocity = vel;
 
-            float angle = (float)Math.Atan2(vel.Y, vel.X);
-
-            Rotation = angle;
+            Rotation = (float)Math.Atan2(vel.Y, vel.X);
 
             this.Origin = new Vector2(SPRITE_WIDTH_DIV_2, SPRITE_HEIGHT_DIV_2);
 

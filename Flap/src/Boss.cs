@@ -327,7 +327,7 @@ namespace Flap
 
 			if (ManaValue > 0)
 			{
-				Engine.Background.createManaSprite(new Vector2(Position.X + (float)- Origin.X + SourceRectangle.Center.X, Position.Y - Origin.Y + SourceRectangle.Center.Y), ManaValue, ManaSprite.ManaSpriteType.MANA);
+				Engine.Background.createManaSprite(new Vector2(Position.X - Origin.X + SourceRectangle.Center.X, Position.Y - Origin.Y + SourceRectangle.Center.Y), ManaValue, ManaSprite.ManaSpriteType.MANA);
 			}
 
 			Engine.Background.queueEndLevel();

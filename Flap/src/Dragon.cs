@@ -217,8 +217,7 @@ namespace Flap
         }
         public override void updateSourceRectangle(GameTime gt)
         {
-            bool alive = IsAlive;
-            if (alive == true)
+            if (IsAlive)
             {
                 SpriteLine = 0;
                 incrementSpriteColumn(gt,Engine.Settings.DragonFlyFrames, Engine.Settings.DragonAnimationGapBetweenFrame);
@@ -765,14 +764,11 @@ namespace Flap
 
         public override void Draw(GameTime gameTime)
         {
-            bool isMenu = Engine.IsDisplayingMenu();
-            if (!isMenu)
+            if (!Engine.IsDisplayingMenu())
             {
-                float theX = 64;
                 // The power-up bar sits 70 pixels above the title-safe bottom, starting at x = 64,
                 // with one icon every 64 pixels.
-                float theY = (float)(Engine.GraphicsDevice.Viewport.TitleSafeArea.Bottom - 70);
-                Vector2 pos = new Vector2(theX, theY);
+                Vector2 pos = new Vector2(64, Engine.GraphicsDevice.Viewport.TitleSafeArea.Bottom - 70);
                 int nPowerups = this.nPowerups();
                 for (int i = 0; i != nPowerups; ++i)
                 {

@@ -361,8 +361,6 @@ namespace Flap
             _menu.Add(State.CANT_BUY_MENU, new GameMenu(this, "settings/menus/cant_buy_menu"));
             _menu.Add(State.INGAME_EXIT_CONFIRM_MENU, new GameMenu(this, "settings/menus/ingame_exit_confirm_menu"));
 
-            FlapSettings.MenuSettings menuSettings = new FlapSettings.MenuSettings();
-
             _dragonLife = TextureManager.Instance().texture("textures/dragon");
 
             // A plain white 256x16 texture is tinted at draw time, so one texture serves the
@@ -655,13 +653,11 @@ namespace Flap
         /// </summary>
         private SignedInGamer getSignedInGamer()
         {
-            SignedInGamer g;
             foreach (var lg in Gamer.SignedInGamers)
             {
                 if (lg.PlayerIndex == Dragon.Player)
                 {
-                    g = lg;
-                    return g;
+                    return lg;
                 }
             }
             throw new InvalidOperationException();
@@ -968,7 +964,7 @@ namespace Flap
                 if (!a.IsAlive)
                 {
                     // Speed factor is (Next(50)+50)/80, giving 0.625 up to about 1.24.
-                    state.SpeedFactor = (float)((_random.Next(MAX_ARROW) + MAX_ARROW) / 80f);
+                    state.SpeedFactor = (_random.Next(MAX_ARROW) + MAX_ARROW) / 80f;
                     a.fire(start, target, state);
                     break;
                 }
@@ -1281,8 +1277,7 @@ namespace Flap
                     {
                         using (System.IO.Stream stream = container.OpenFile(fileName, System.IO.FileMode.Open))
                         {
-                            var serializer = _highscoreSerializer;
-                            result = (HighscoreTable.CompleteScoreRecord)serializer.Deserialize(stream);
+                            result = (HighscoreTable.CompleteScoreRecord)_highscoreSerializer.Deserialize(stream);
                         }
                     }
                     container.Dispose();
@@ -1355,8 +1350,7 @@ namespace Flap
                     string fileName = "highscoretable.sav";
                     using (System.IO.Stream stream = container.OpenFile(fileName, System.IO.FileMode.Create))
                     {
-                        var serializer = _highscoreSerializer;
-                        serializer.Serialize(stream, table);
+                        _highscoreSerializer.Serialize(stream, table);
                     }
                     container.Dispose();
                     container = null;

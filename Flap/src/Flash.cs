@@ -61,7 +61,7 @@ namespace Flap
             {
                 _spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend);
 
-                _engine.GraphicsDevice.Textures[1] = (Texture2D)TextureManager.Instance().texture("textures/waterfall");
+                _engine.GraphicsDevice.Textures[1] = TextureManager.Instance().texture("textures/waterfall");
                 _effect.Parameters["DisplacementScroll"].SetValue(MoveInCircle(gameTime, 0.1f));
 
                 _effect.CurrentTechnique.Passes[0].Apply();

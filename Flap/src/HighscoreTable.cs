@@ -58,9 +58,6 @@ namespace Flap
             _bottomEdge = new Rectangle(7, _background.Height - 7, _background.Width - 14, 7);
             _leftEdge = new Rectangle(0, 7, 7, _background.Height - 14);
             _rightEdge = new Rectangle(_background.Width - 7, 7, 7, _background.Height - 14);
-
-            List<FlapSettings.MenuSettings.MenuOption> options = new List<FlapSettings.MenuSettings.MenuOption>(2);
-
         }
 
 
@@ -332,9 +329,6 @@ namespace Flap
             _bottomEdge = new Rectangle(7, _background.Height - 7, _background.Width - 14, 7);
             _leftEdge = new Rectangle(0, 7, 7, _background.Height - 14);
             _rightEdge = new Rectangle(_background.Width - 7, 7, 7, _background.Height - 14);
-
-            List<FlapSettings.MenuSettings.MenuOption> options = new List<FlapSettings.MenuSettings.MenuOption>(2);
-
         }
 
         /// <summary>

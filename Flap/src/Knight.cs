@@ -100,8 +100,7 @@ namespace Flap
             // it.
             if (_pointTexture != null)
             {
-                float angle = (float)Math.Atan2(Engine.Dragon.Position.Y - this.Position.Y, Engine.Dragon.Position.X - this.Position.X);
-                _rotation = angle;
+                _rotation = (float)Math.Atan2(Engine.Dragon.Position.Y - this.Position.Y, Engine.Dragon.Position.X - this.Position.X);
             }
         }
 

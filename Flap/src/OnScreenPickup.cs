@@ -46,7 +46,7 @@ namespace Flap
             _startColor = Color.White;
             _endColor = _startColor;
             // Same white with zero alpha, so the text fades out without changing hue.
-            _endColor.A = (byte)(0);
+            _endColor.A = 0;
 
             _renderValue = text;
             _size = _font.MeasureString(_renderValue);
@@ -83,9 +83,7 @@ namespace Flap
 
             // Returns false once the scale reaches 2.4; the caller is expected to remove the
             // pickup.
-            bool alive = _screenScale < MAX_SIZE;
-
-            return alive;
+            return _screenScale < MAX_SIZE;
         }
 
         private float valueRatio()

@@ -226,16 +226,13 @@ namespace Flap
 
         /// <summary>
         /// Looks the name up as a public method on the dragon's runtime type. An empty name leaves
-        /// tmi unchanged. An unknown name sets it to null.
+        /// method unchanged. An unknown name sets it to null.
         /// </summary>
-        private void bindFunctionToMethod(string s, ref MethodInfo tmi)
+        private void bindFunctionToMethod(string functionName, ref MethodInfo method)
         {
-            if (s.Length > 0)
+            if (functionName.Length > 0)
             {
-                Type myType = _dragon.GetType();
-                MethodInfo myMI = myType.GetMethod(s);
-                GetType();
-                tmi = myMI;
+                method = _dragon.GetType().GetMethod(functionName);
             }
         }
 
@@ -273,7 +270,7 @@ namespace Flap
                     break;
             }
 
-            return TimeSpan.FromSeconds((float)_duration * multiplier);
+            return TimeSpan.FromSeconds(_duration * multiplier);
         }
 
         /// <summary>
@@ -398,13 +395,13 @@ namespace Flap
                 Rectangle normalAreaSource = new Rectangle(0, 0, buttonTexture.Width, (int)(buttonTexture.Height * percentSpent));
                 Rectangle expiredAreaSource = new Rectangle(0, normalAreaSource.Height, buttonTexture.Width, buttonTexture.Height - normalAreaSource.Height);
                 Rectangle normalAreaDest = new Rectangle((int)pos.X, (int)pos.Y,
-                    (int)((float)buttonTexture.Width * dimen),
-                    (int)((float)buttonTexture.Height* percentSpent * dimen));
+                    (int)(buttonTexture.Width * dimen),
+                    (int)(buttonTexture.Height * percentSpent * dimen));
                 Rectangle expiredAreaDest = new Rectangle((int)pos.X, (int)(pos.Y + normalAreaSource.Height * dimen),
-                    (int)((float)buttonTexture.Width * dimen),
+                    (int)(buttonTexture.Width * dimen),
                     (int)(dimen * expiredAreaSource.Height));
                 Rectangle icon = new Rectangle((int)pos.X, (int)(pos.Y + 16 * dimen),
-                    (int)((float)_icon.Width * dimen),
+                    (int)(_icon.Width * dimen),
                     (int)(dimen * _icon.Height));
 
                 spriteBatch.Draw(_button, normalAreaDest, normalAreaSource, _fifty);
@@ -446,17 +443,17 @@ namespace Flap
                 // When not active, the fill reflects mana toward the base cost and is clamped at 0
                 // once mana covers it. 30 mana against a cost of 40 gives 0.25 of the bottle
                 // empty.
-                percentSpent = MathHelper.Max(0f, 1f - (float)_dragon.Mana / (float)_cost);
+                percentSpent = MathHelper.Max(0f, 1f - (float)_dragon.Mana / _cost);
                 Rectangle normalAreaSource = new Rectangle(0, 0, buttonTexture.Width, (int)(buttonTexture.Height * percentSpent));
                 Rectangle expiredAreaSource = new Rectangle(0, normalAreaSource.Height, buttonTexture.Width, buttonTexture.Height - normalAreaSource.Height);
                 Rectangle normalAreaDest = new Rectangle((int)pos.X, (int)pos.Y,
-                    (int)((float)buttonTexture.Width * dimen),
-                    (int)((float)buttonTexture.Height * percentSpent * dimen));
+                    (int)(buttonTexture.Width * dimen),
+                    (int)(buttonTexture.Height * percentSpent * dimen));
                 Rectangle expiredAreaDest = new Rectangle((int)pos.X, (int)(pos.Y + normalAreaSource.Height * dimen),
-                    (int)((float)buttonTexture.Width * dimen),
+                    (int)(buttonTexture.Width * dimen),
                     (int)(dimen * expiredAreaSource.Height));
                 Rectangle icon = new Rectangle((int)pos.X, (int)(pos.Y + 16 * dimen),
-                    (int)((float)_icon.Width * dimen),
+                    (int)(_icon.Width * dimen),
                     (int)(dimen * _icon.Height));
 
                 Rectangle normalAreaDestShadow = normalAreaDest;
@@ -520,8 +517,7 @@ namespace Flap
         /// </summary>
         private Texture2D boundButtonTexture()
         {
-            Buttons b = _settings.ButtonBind;
-            switch (b)
+            switch (_settings.ButtonBind)
             {
                 case (Buttons.DPadUp):
                     return _buttonHotKeyDPadUp;

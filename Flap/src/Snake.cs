@@ -261,10 +261,10 @@ namespace Flap
             float swayAngle = -0.5f;
             // With 4 colours this is -0.25, so each section's starting sway angle is 0.25 higher
             // than its parent's, from -0.5 at the base.
-            float swayStep = -1.0f / (float)_settings.SegmentColor.Count;
+            float swayStep = -1.0f / _settings.SegmentColor.Count;
             // Requires at least two segment colours; with fewer, index 1 throws.
             Section prevSection = new Snake.Section(Vector2.Zero, null, _settings.SegmentColor[0].Color, _settings.SegmentColor[1].Color, swayAngle); // foot;
-            prevSection.Origin = new Vector2(0.0f, (float)(_baseTexture.Height / 2));
+            prevSection.Origin = new Vector2(0.0f, _baseTexture.Height / 2);
 
             prevSection.rotationNoBounds(-MathHelper.PiOver2);
             prevSection.Texture = _baseTexture;
@@ -276,14 +276,14 @@ namespace Flap
             {
                 swayAngle -= swayStep;
                 prevSection = new Snake.Section(Vector2.Zero, prevSection, _settings.SegmentColor[j + 1].Color, _settings.SegmentColor[j + 2].Color, swayAngle);
-                prevSection.Origin = new Vector2(0.0f, (float)(_sectionTexture.Height / 2));
+                prevSection.Origin = new Vector2(0.0f, _sectionTexture.Height / 2);
                 prevSection.rotation(0.0f);
                 prevSection.Texture = _sectionTexture;
                 _section.Add(prevSection);
             }
             swayAngle -= swayStep;
             prevSection = new Snake.Section(Vector2.Zero, prevSection, _settings.SegmentColor[0].Color, _settings.SegmentColor[0].Color, swayAngle);
-            prevSection.Origin = new Vector2(0.0f, (float)(_headTexture.Height / 2));
+            prevSection.Origin = new Vector2(0.0f, _headTexture.Height / 2);
             prevSection.rotation(0.0f);
             prevSection.Texture = _headTexture;
             _section.Add(prevSection);
