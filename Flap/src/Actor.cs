@@ -7,7 +7,7 @@ namespace Flap {
 
     public abstract class Actor : DrawableGameComponent, IDisposable {
         public const float SCALE_FACTOR = 256.0f;
-        public const float SCALE_FACTOR_DIV_2 = 128.0f;
+        public const float SCALE_FACTOR_DIV_2 = SCALE_FACTOR / 2;
 
         FlapGame _flapGame;
         bool _supportsAddDamageSmoke = true;

@@ -53,7 +53,7 @@ namespace Flap
         {
             // Same base and difficulty scaling as Damage(), without the flaming-state bonus, for
             // callers that have no arrow instance.
-            int damage = 10;
+            int damage = BASE_DAMAGE;
             float scale = 1.0f;
             switch (engine.Difficulty)
             {
@@ -72,7 +72,7 @@ namespace Flap
 
         public int Damage()
         {
-            int damage = 10;
+            int damage = BASE_DAMAGE;
             float scale = 1.0f;
             switch (Engine.Difficulty)
             {

@@ -782,9 +782,9 @@ namespace Flap
             }
             if (!collided)
             {
-                // Adding _sourceX turns a screen X into a terrain column. The 32 pixel offset lets
-                // the bomb sprite's lower part reach the surface.
-                collided = bomb.Position.Y + 32 > Height((int)(_sourceX + bomb.Position.X));
+                // Adding _sourceX turns a screen X into a terrain column. The sprite-height offset
+                // lets the bomb sprite's lower part reach the surface.
+                collided = bomb.Position.Y + Bomb.SPRITE_HEIGHT > Height((int)(_sourceX + bomb.Position.X));
             }
             return collided;
         }
@@ -843,7 +843,7 @@ namespace Flap
             if (!hasCollided)
             {
                 hasCollided = 
-                   arrow.Position.Y + 16 > Height((int)(_sourceX + arrow.Position.X)) || 
+                   arrow.Position.Y + Arrow.SPRITE_HEIGHT > Height((int)(_sourceX + arrow.Position.X)) || 
                    arrow.Position.X < 0 ||
                    arrow.Position.X > Game.GraphicsDevice.Viewport.Width;
             }

@@ -88,7 +88,7 @@ namespace Flap
 
             // Breath particles start half a sprite height below the position, while smoke uses the
             // origin at the sprite centre.
-            Vector2 particleOffset = new Vector2(0, SPRITE_HEIGHT/2);
+            Vector2 particleOffset = new Vector2(0, SPRITE_HEIGHT_DIV_2);
 
             _smokeParticles = addParticleEmitter("settings/smoke_bomb_particles", Origin);
             _smokeParticles.Disable();
@@ -105,8 +105,8 @@ namespace Flap
 
              _twinkleParticles = new List<ParticleEmitter>(3);
              // Twinkles spread over a 32 by 32 area starting at the sprite centre.
-             Vector2 twinklePosition = new Vector2(16, 16);
-             Rectangle emissionRectangle = new Rectangle(0, 0, 32, 32);
+             Vector2 twinklePosition = new Vector2(SPRITE_WIDTH_DIV_2, SPRITE_HEIGHT_DIV_2);
+             Rectangle emissionRectangle = new Rectangle(0, 0, SPRITE_WIDTH, SPRITE_HEIGHT);
             _twinkleParticles.Add(addParticleEmitter("settings/twinkle_particles", twinklePosition, emissionRectangle));
             _twinkleParticles.Add(addParticleEmitter("settings/twinkle_particles", twinklePosition, emissionRectangle));
             _twinkleParticles.Add(addParticleEmitter("settings/twinkle_particles", twinklePosition, emissionRectangle));

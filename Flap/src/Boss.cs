@@ -245,8 +245,8 @@ namespace Flap
 				(int)(Position.Y - Origin.Y), SourceRectangle.Width, SourceRectangle.Height)))
 			{
 				//Calculate the bomb intersection relative to this Boss.
-				int x = (int)((bomb.Position.X + 32 / 2) - Position.X + Origin.X);
-				int y = (int)((bomb.Position.Y + 32 - Position.Y) + Origin.Y);
+				int x = (int)((bomb.Position.X + Bomb.SPRITE_WIDTH_DIV_2) - Position.X + Origin.X);
+				int y = (int)((bomb.Position.Y + Bomb.SPRITE_HEIGHT - Position.Y) + Origin.Y);
 
 				// The hit point is clamped into the sprite so the lookup into the collision pixels
 				// stays inside the array.

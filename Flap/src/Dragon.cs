@@ -144,12 +144,12 @@ namespace Flap
 
         private void createPowerups()
         {
-            _powerup = new List<Powerup>(8);
-            _availablePowerup = new List<Powerup>(8);
-            _newAvailablePowerup = new List<Powerup>(8);
+            _powerup = new List<Powerup>(Powerup.MAX_POWERUP);
+            _availablePowerup = new List<Powerup>(Powerup.MAX_POWERUP);
+            _newAvailablePowerup = new List<Powerup>(Powerup.MAX_POWERUP);
             _selectedPowerup = 0;
 
-            for (int i = 0; i != 8; ++i)
+            for (int i = 0; i != Powerup.MAX_POWERUP; ++i)
             {
                 Powerup p = new Powerup(Engine.Content, string.Format("settings/powerup/powerup{0}", i), this);
                 _powerup.Add(p);
@@ -296,7 +296,7 @@ namespace Flap
             var c = bombToFire(0, MAX_TRIPLET_FIRE_BOMBS);
             if (c != null)
             {
-                c.fire(Position, new Vector2(-256.0f, 0));
+                c.fire(Position, new Vector2(-SCALE_FACTOR, 0));
             }
         }
 
@@ -601,8 +601,8 @@ namespace Flap
             bool collided = false;
             // The arrow's centre is taken as 8 pixels in from its corner on each axis, then tested
             // against the full sprite box.
-            float centrX = arrow.Position.X + 8.0f;
-            float centrY = arrow.Position.Y + 8.0f;
+            float centrX = arrow.Position.X + Arrow.SPRITE_WIDTH_DIV_2;
+            float centrY = arrow.Position.Y + Arrow.SPRITE_HEIGHT_DIV_2;
             if (centrX > this.Position.X
                 &&
                centrX < this.Position.X + SPRITE_WIDTH

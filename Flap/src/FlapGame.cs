@@ -979,7 +979,7 @@ namespace Flap
             Vector2 target;
             if ( state.Generator == null )
             {
-                target = fireAt(_dragon.Position,164,80);
+                target = fireAt(_dragon.Position, Dragon.SPRITE_WIDTH, Dragon.SPRITE_HEIGHT);
             }
             else
             {

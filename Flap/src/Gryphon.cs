@@ -10,8 +10,8 @@ namespace Flap
     {
         public const int SPRITE_WIDTH = 128;
         public const int SPRITE_HEIGHT = 64;
-        public const int SPRITE_WIDTH_DIV_2 = 64;
-        public const int SPRITE_HEIGHT_DIV_2 = 32;
+        public const int SPRITE_WIDTH_DIV_2 = SPRITE_WIDTH / 2;
+        public const int SPRITE_HEIGHT_DIV_2 = SPRITE_HEIGHT / 2;
         public enum Direction { NORMAL, REVERSED };
         public enum MilitaryRank { NORMAL, CAPTAIN, LORD, CLOUD};
 

@@ -10,8 +10,8 @@ namespace Flap
         public enum Mobile { MOUNTED, FOOT, BALLISTA, SHEEP };
         public const int SPRITE_WIDTH = 128;
         public const int SPRITE_HEIGHT = 64;
-        public const int SPRITE_WIDTH_DIV_2 = 64;
-        public const int SPRITE_HEIGHT_DIV_2 = 32;
+        public const int SPRITE_WIDTH_DIV_2 = SPRITE_WIDTH / 2;
+        public const int SPRITE_HEIGHT_DIV_2 = SPRITE_HEIGHT / 2;
         
         float _chanceArrow;
         Random _random = new Random();

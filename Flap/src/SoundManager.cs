@@ -194,7 +194,7 @@ namespace Flap
 
 				// A multi-instance sound is filled to the full pool of 5 up front, so the growth
 				// branch in Play never adds anything.
-				_sfi = new List<SoundEffectInstance>(5);
+				_sfi = new List<SoundEffectInstance>(_maxInstances);
 				if (!_multiinstance)
 				{
 					_sfi.Add(createInstance());
