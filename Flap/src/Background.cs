@@ -287,11 +287,11 @@ namespace Flap
             }
             GC.Collect();
         }
-                /// <summary>
-                /// The scroll speed is stored negative because the scenery moves left. Update
-                /// subtracts it from _sourceX, which makes _sourceX grow.
-                /// </summary>
-                private void createBuildings()
+        /// <summary>
+        /// The scroll speed is stored negative because the scenery moves left. Update
+        /// subtracts it from _sourceX, which makes _sourceX grow.
+        /// </summary>
+        private void createBuildings()
         {
             _currentBuildingScrollSpeed = new Vector2(-_levelSettings.xPixelsPerSecond, 0);
             addBuildings(_levelSettings.Buildings);

@@ -83,11 +83,11 @@ namespace Flap
                 if (testStringSize.X > biggestSize.X)
                     biggestSize.X = testStringSize.X;
 
-                
-                    // Each powerup takes two lines (name and description) and the heading counts
-                    // as one entry, so 3 powerups give 8 line heights.
-                    biggestSize.Y += testStringSize.Y* (_engine.Dragon.NewAvailablePowerups.Count+1)*2;
-                
+
+                // Each powerup takes two lines (name and description) and the heading counts
+                // as one entry, so 3 powerups give 8 line heights.
+                biggestSize.Y += testStringSize.Y* (_engine.Dragon.NewAvailablePowerups.Count+1)*2;
+
                 // Centred horizontally on the viewport, top aligned to the title-safe area.
                 _middle = new Vector2(_engine.Background.GraphicsDevice.Viewport.Width / 2,_engine.Background.GraphicsDevice.Viewport.TitleSafeArea.Top);
                 // Moving the centre down by half the height plus 16 puts the top edge 16 pixels
@@ -157,13 +157,12 @@ namespace Flap
                     {
                         trackingVector.X = left;
                     }
-                    
-                        // Moves past the description line, so every entry uses two lines even when
-                        // its draw failed.
-                        trackingVector.Y += font.LineSpacing;
-                    }
+
+                    // Moves past the description line, so every entry uses two lines even when
+                    // its draw failed.
+                    trackingVector.Y += font.LineSpacing;
                 }
-            
+            }
         }
     
 
@@ -204,14 +203,14 @@ namespace Flap
         {
             public override int  Compare(ScoreRecord x, ScoreRecord y)
             {
- 	            return y.Score.CompareTo(x.Score);
+                return y.Score.CompareTo(x.Score);
             }
         }
-            /// <summary>
-            /// Name, Score and Level are serialized; the display fields are rebuilt in memory and
-            /// kept out of the XML.
-            /// </summary>
-            public class ScoreRecord
+        /// <summary>
+        /// Name, Score and Level are serialized; the display fields are rebuilt in memory and
+        /// kept out of the XML.
+        /// </summary>
+        public class ScoreRecord
         {
             public string Name;
             public int Score;
@@ -347,11 +346,11 @@ namespace Flap
 
                 if (testStringSize.X > biggestSize.X)
                     biggestSize.X = testStringSize.X;
-   
-                    // The box is one line per score plus two lines of padding, so ten scores give
-                    // twelve line heights.
-                    biggestSize.Y += testStringSize.Y* (_score._scoreLine.Count + 2);
-                
+
+                // The box is one line per score plus two lines of padding, so ten scores give
+                // twelve line heights.
+                biggestSize.Y += testStringSize.Y* (_score._scoreLine.Count + 2);
+
                 _middle = new Vector2(_engine.Background.GraphicsDevice.Viewport.TitleSafeArea.Left,_engine.Background.GraphicsDevice.Viewport.TitleSafeArea.Top);
                 _middle.X += (biggestSize.X / 2) + 16;
                 _middle.Y += (biggestSize.Y / 2) + 16;
@@ -413,11 +412,11 @@ namespace Flap
                     // Uses the size cached when the table was built, so the font passed in must
                     // match the engine's menu font or the alignment drifts.
                     score.X = offsetRectangle.X + offsetRectangle.Width - borderSize.X - sr.displayLineScoreSize.X;
-                        spriteBatch.DrawString(font, sr.displayLineScore, score, theColour);
-                        trackingVector.Y += font.LineSpacing;
-                    }
+                    spriteBatch.DrawString(font, sr.displayLineScore, score, theColour);
+                    trackingVector.Y += font.LineSpacing;
                 }
             }
+        }
         
         
         /// <summary>
@@ -455,17 +454,17 @@ namespace Flap
             _score = table;
 
             int playposition = 1;
-                foreach (ScoreRecord sr in _score._scoreLine)
-                {
-                    // Positions are 1-based and follow the list order, so the list must already be
-                    // sorted.
-                    sr.displayLine = string.Format("{0}: {1}", playposition, safeCharacters(_engine.MenuFont, sr.Name));
-                    // The invariant culture keeps digits free of culture-specific formatting.
-                    sr.displayLineScore = sr.Score.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                    sr.displayLineScoreSize = _engine.MenuFont.MeasureString(sr.displayLineScore);
-                    playposition++;
-                }
+            foreach (ScoreRecord sr in _score._scoreLine)
+            {
+                // Positions are 1-based and follow the list order, so the list must already be
+                // sorted.
+                sr.displayLine = string.Format("{0}: {1}", playposition, safeCharacters(_engine.MenuFont, sr.Name));
+                // The invariant culture keeps digits free of culture-specific formatting.
+                sr.displayLineScore = sr.Score.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                sr.displayLineScoreSize = _engine.MenuFont.MeasureString(sr.displayLineScore);
+                playposition++;
             }
+        }
         
 
         public void Dispose()

@@ -22,8 +22,8 @@ namespace Flap
 		private Texture2D _texture;
 
 		/// <summary>
-		  /// The position of the sprite in the world.
-		  /// </summary>
+		/// The position of the sprite in the world.
+		/// </summary>
 		private Vector2 _position;
 		public Vector2 Position
 		{
@@ -31,8 +31,8 @@ namespace Flap
 		}
 
 		/// <summary>
-		  /// The velocity at which the sprite is traveling, in pixels per second.
-		  /// </summary>
+		/// The velocity at which the sprite is traveling, in pixels per second.
+		/// </summary>
 		private Vector2 _velocity;
 
 		private Vector2 _force;
@@ -42,18 +42,18 @@ namespace Flap
 		private float _currentScale;
 
 		/// <summary>
-		  /// The color of the sprite in the start.
-		  /// </summary>
+		/// The color of the sprite in the start.
+		/// </summary>
 		private Color _startColor;
 
 		/// <summary>
-		  /// The color of the sprite in the end.
-		  /// </summary>
+		/// The color of the sprite in the end.
+		/// </summary>
 		private Color _endColor;
 
 		/// <summary>
-		  /// Represents the time length the sprite remain.
-		  /// </summary>
+		/// Represents the time length the sprite remain.
+		/// </summary>
 		private TimeSpan _duration;
 		private TimeSpan _startTime;
 		private TimeSpan _endTime;
