@@ -185,10 +185,10 @@ namespace Flap {
         // --------------------------------------------------------------------------------------------
         // Property Code
         // --------------------------------------------------------------------------------------------
-        public void OverrideTexture( Texture2D text ) {
-            _overrideTexture  = text;
+        public void OverrideTexture( Texture2D texture ) {
+            _overrideTexture  = texture;
             if ( _overrideTexture != null ) {
-                _sourceRectangle = new Rectangle( 0, 0, text.Width, text.Height );               
+                _sourceRectangle = new Rectangle( 0, 0, texture.Width, texture.Height );               
             } else {
                 _sourceRectangle = new Rectangle( 0, 0, _texture.Width, _texture.Height );            
             }             

@@ -432,12 +432,12 @@ namespace Flap
         /// level() runs first and reads _engine, so _engine must be assigned before it. The actor
         /// lists are created after it, so level() must not touch them.
         /// </summary>
-        public Background(FlapGame game,int l)
+        public Background(FlapGame game,int levelNumber)
             : base(game)
         {
             _engine = game;
             this.DrawOrder = 1;
-            level(l);
+            level(levelNumber);
             _knight = new List<Knight>(10);
             _knightToRemove = new List<Knight>(10);
             _gryphon = new List<Gryphon>(10);
@@ -1307,9 +1307,9 @@ namespace Flap
             _onScreenPickupSprite.Clear();
             _texture = null;
         }
-        public void startGame(int l)
+        public void startGame(int levelNumber)
         {
-            level(l);
+            level(levelNumber);
             createBuildings();
             _hillsSource = new Microsoft.Xna.Framework.Rectangle(
                 0, 0,
@@ -1463,15 +1463,15 @@ namespace Flap
             return Color.CornflowerBlue;
         }
 
-        internal void RegisterSpeedModifier(ISpeedModifier p)
+        internal void RegisterSpeedModifier(ISpeedModifier modifier)
         {
-            _speedModifier.Add(p);
-            p.modifying(this);
+            _speedModifier.Add(modifier);
+            modifier.modifying(this);
         }
 
-        internal void removeModifier(ISpeedModifier p)
+        internal void removeModifier(ISpeedModifier modifier)
         {
-            _speedModifier.Remove(p);
+            _speedModifier.Remove(modifier);
         }
 
         /// <summary>

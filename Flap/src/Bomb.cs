@@ -310,9 +310,9 @@ namespace Flap
             }
             return(Color.White);
         }
-        internal void overrideDamage( int p )
+        internal void overrideDamage( int damage )
         {
-            _overrideDamage = p;
+            _overrideDamage = damage;
         }
 
         internal void fireAt(Vector2 position, Actor targetActor)

@@ -19,11 +19,11 @@ namespace Flap
 
 			public Vector2 _origin;
 
-			public Wheel(Vector2 offset, Texture2D text, float rot)
+			public Wheel(Vector2 offset, Texture2D texture, float rotation)
 			{
 				_offset = offset;
-				_texture = text;
-				_rotation = rot;
+				_texture = texture;
+				_rotation = rotation;
 
 				_origin = new Vector2(_texture.Width / 2, _texture.Height / 2);
 			}

@@ -177,13 +177,13 @@ namespace Flap
             chooseHotKeyYPowerup();
         }
 
-        private void selectPowerup(int p)
+        private void selectPowerup(int index)
         {
             // Relies on _selectedPowerup still being a valid index: the list only grows until
             // createPowerups rebuilds it and resets the selection.
             _availablePowerup[_selectedPowerup].Selected = false;
-            _availablePowerup[p].Selected = true;
-            _selectedPowerup = p;
+            _availablePowerup[index].Selected = true;
+            _selectedPowerup = index;
         }
 
         public override void determineVelocity(GameTime gt)
@@ -532,9 +532,9 @@ namespace Flap
             return _currentState.IsButtonDown(buttons) && _previousState.IsButtonUp(buttons);
         }
 
-        private void movePowerupSelection(int p)
+        private void movePowerupSelection(int step)
         {
-            int index = _selectedPowerup + p;
+            int index = _selectedPowerup + step;
             // The selection wraps at both ends; with an empty list nothing is selected and no
             // sound plays.
             if (index >= _availablePowerup.Count)

@@ -913,29 +913,29 @@ namespace Flap
             }
         }
 
-        internal void setOffFlash(Vector2 p)
+        internal void setOffFlash(Vector2 position)
         {
             Flash f = getFlash();
             if (f != null)
             {
-                f.fire(p);
+                f.fire(position);
             }
         }
 
-        internal Flash setOffFlash(Vector2 p, string particles)
+        internal Flash setOffFlash(Vector2 position, string particles)
         {
             Flash f = getFlash();
             if (f != null)
             {
                 f.addParticleEmitter(particles, Vector2.Zero);
-                f.fire(p);
+                f.fire(position);
             }
             return f;
         }
 
-        internal void setOffFlash(Vector2 p, string particles, Light light)
+        internal void setOffFlash(Vector2 position, string particles, Light light)
         {
-            Flash f = setOffFlash(p, particles);
+            Flash f = setOffFlash(position, particles);
             if (f != null)
             {
                 f.addLight(light);
@@ -1226,10 +1226,10 @@ namespace Flap
             _dragon.addHitPoints(Settings.RegainLevelHitPoints);
         }
 
-        internal void SetGamerPresenceLevel(int l)
+        internal void SetGamerPresenceLevel(int level)
         {
             _currentPresenceMode = GamerPresenceMode.LevelNumber;
-            _currentPresenceValue = l;
+            _currentPresenceValue = level;
             assignValuesToSignedInGamer();
         }
 
@@ -1392,14 +1392,14 @@ namespace Flap
             return _random;
         }
 
-        internal void addSceneLight(Light l)
+        internal void addSceneLight(Light light)
         {
-            _light.Add(l);
+            _light.Add(light);
         }
 
-        internal void removeSceneLight(Light l)
+        internal void removeSceneLight(Light light)
         {
-            _light.Remove(l);
+            _light.Remove(light);
         }
 
         /// <summary>

@@ -570,14 +570,14 @@ namespace Flap
         /// <summary>
         /// Checks the type of change to perform on the slider
         /// </summary>
-        /// <param name="p">The change to perform. Negative moves it left, positive moves it right.</param>
-        private void checkAndMoveSlider(float p)
+        /// <param name="change">The change to perform. Negative moves it left, positive moves it right.</param>
+        private void checkAndMoveSlider(float change)
         {
             if (this._settings.Option[this._selectedLine].IsSliderControl == true)
             {
                 PropertyInfo value = _engine.GetType().GetProperty(this._settings.Option[this._selectedLine].BindProperty);
                 float percent = (float)value.GetValue(_engine, null);
-                percent += p;
+                percent += change;
                 // Clamps the value to 0..1 so the slider drawing never gets a negative or
                 // oversized width.
                 if (percent < 0)
@@ -601,7 +601,7 @@ namespace Flap
                 if (itemValue.GetType() == typeof(GameDifficulty))
                 {
                     GameDifficulty current = (GameDifficulty)itemValue;
-                    if (p > 0)
+                    if (change > 0)
                     {
                         // The values wrap from Hard to Easy and back. The stepping assumes the
                         // enum values between Easy and Hard are consecutive integers.
@@ -652,13 +652,13 @@ namespace Flap
         /// <summary>
         /// Moves the currently selected line up or down N spaces.
         /// </summary>
-        /// <param name="p">How much to move the line.</param>
-        private void moveSelectedLine(int p)
+        /// <param name="step">How much to move the line.</param>
+        private void moveSelectedLine(int step)
         {
             if (this._anyLinesSelectable == true)
             {
                 int lastLine = this._selectedLine;
-                this._selectedLine += p;
+                this._selectedLine += step;
                 if (this._selectedLine < 0)
                 {
                     // Wraps from above the first line to the last line, and from past the last
@@ -677,7 +677,7 @@ namespace Flap
                     (this._settings.Option[this._selectedLine].CheckTrialModeBeforeDisplay && Guide.IsTrialMode == false ||
                     (this._settings.Option[this._selectedLine].CheckNotTrialModeBeforeDisplay && Guide.IsTrialMode == true)))
                 {
-                    this.moveSelectedLine(p);
+                    this.moveSelectedLine(step);
                 }
                 // The highlight sound plays only when the selection actually changed.
                 if (lastLine != this._selectedLine)

@@ -285,7 +285,7 @@ namespace Flap
         /// True when the current gamer's best recorded level is at least l; a player with no record
         /// gets false.
         /// </summary>
-        public bool checkPlayerHasAttained(int l)
+        public bool checkPlayerHasAttained(int level)
         {
             string gamerTag = _engine.gamerTag();
 
@@ -294,7 +294,7 @@ namespace Flap
                 ScoreRecord record = _score._playerLevelEntry[index];
                 if (record.Name == gamerTag)
                 {
-                    return record.Level >= l;
+                    return record.Level >= level;
                 }
             }
             return false;
@@ -423,9 +423,9 @@ namespace Flap
         /// Replaces characters the font cannot draw with spaces, since DrawString throws on glyphs
         /// missing from a SpriteFont.
         /// </summary>
-        private string safeCharacters(SpriteFont font, string p)
+        private string safeCharacters(SpriteFont font, string text)
         {
-            string outString = p;
+            string outString = text;
             char [] outStrings = outString.ToCharArray();
             bool dirty = false;
             for (var index = 0; index != outString.Length; index++)

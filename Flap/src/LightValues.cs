@@ -88,10 +88,10 @@ namespace Flap
         /// <summary>
         /// Only point lights are built; any other light type returns null.
         /// </summary>
-        internal static Light createLight(FlapGame engine, string p)
+        internal static Light createLight(FlapGame engine, string settingsName)
         {
             Light light = null;
-            LightSettings ls = engine.Content.Load< LightSettings >(p);
+            LightSettings ls = engine.Content.Load< LightSettings >(settingsName);
             switch (ls.LightType)
             {
                 case LightSettings.TypeOfLight.POINT:

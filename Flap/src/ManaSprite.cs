@@ -52,15 +52,15 @@ namespace Flap
         /// Each sprite owns its own Random for jitter; sprites created together may share a
         /// time-based seed and move alike.
         /// </summary>
-        public ManaSprite(FlapGame fg, Vector2 pos, int value, Texture2D text, ManaSpriteType t)
+        public ManaSprite(FlapGame fg, Vector2 pos, int value, Texture2D texture, ManaSpriteType t)
         {
             _position = pos;
             _value = value;
             _engine = fg;
-            _texture = text;
+            _texture = texture;
             _random = new Random();
 
-            _origin = new Vector2(text.Width / 2, text.Height / 2);
+            _origin = new Vector2(texture.Width / 2, texture.Height / 2);
             _nextUpdateTime = TimeSpan.Zero;
             _manaSpriteType = t;
         }

@@ -93,9 +93,9 @@ namespace Flap
 		/// The origin is the texture centre, so Position is the centre of the particle both for
 		/// drawing and for collision.
 		/// </summary>
-		public Particle(Texture2D text, FlapGame engine, CheckCollisions doChecks)
+		public Particle(Texture2D texture, FlapGame engine, CheckCollisions doChecks)
 		{
-			_texture = text;
+			_texture = texture;
 			_sourceRectangle = new Rectangle(0, 0, _texture.Width, _texture.Height);
 			_origin = new Vector2(_texture.Width / 2, _texture.Height / 2);
 

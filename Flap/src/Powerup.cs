@@ -544,9 +544,9 @@ namespace Flap
         }
 
         /// <summary>
-        /// Each call shortens the remaining time by one second, whatever p is.
+        /// Each call shortens the remaining time by one second, whatever the amount.
         /// </summary>
-        internal void reducePower(int p)
+        internal void reducePower(int amount)
         {
             _expiryTime = _expiryTime - TimeSpan.FromSeconds(1);
         }

@@ -27,7 +27,7 @@ namespace Flap
             float _sinusoidalAngle;
             float _sinusoidalAngleDelta;
 
-            public Section(Vector2 offset, Snake.Section parent, Color startC, Color endC, float sa)
+            public Section(Vector2 offset, Snake.Section parent, Color startC, Color endC, float sinusoidalAngle)
             {
                 _offset = offset;
                 _parent = parent;
@@ -35,7 +35,7 @@ namespace Flap
                 _startColor = startC;
                 _endColor = endC;
                 _lerp = 0.0f;
-                _sinusoidalAngle = sa;
+                _sinusoidalAngle = sinusoidalAngle;
                 setSinusoidalDelta();
                 if (_parent != null)
                 {
@@ -169,17 +169,17 @@ namespace Flap
                 }
             }
 
-            internal void rotationChildIncrement(float p)
+            internal void rotationChildIncrement(float angle)
             {
                 if ( _child != null )
                 {
-                    _child.rotation(_child._rotation + p);
+                    _child.rotation(_child._rotation + angle);
                 }
             }
 
-            internal void setLerp(float l)
+            internal void setLerp(float lerp)
             {
-                _lerp = l;
+                _lerp = lerp;
             }
 
             internal void applySinusoidalAngle()
