@@ -416,9 +416,8 @@ namespace Flap
                 }
 
                 bool isHotKeyBound = IsBound && !IsActive && IsAffordable();
-                bool isHotKeyY = IsHotKeyY;
 
-                if (isHotKeyBound && isHotKeyY)
+                if (isHotKeyBound && IsHotKeyY)
                 {
                     spriteBatch.Draw(boundButtonTexture(), new Vector2(pos.X, expiredAreaDest.Bottom), Color.White);
                     spriteBatch.Draw(_buttonHotKeyY, new Vector2(normalAreaDest.Right - _buttonHotKeyY.Width / 2, expiredAreaDest.Bottom), Color.White);
@@ -428,7 +427,7 @@ namespace Flap
                         new Vector2(expiredAreaDest.Center.X - _buttonHotKeyB.Width / 2, expiredAreaDest.Bottom),
                         Color.White);
                 }
-                else if (isHotKeyY)
+                else if (IsHotKeyY)
                 {
                     spriteBatch.Draw(_buttonHotKeyY, new Vector2(expiredAreaDest.Center.X - _buttonHotKeyY.Width / 2, expiredAreaDest.Bottom), Color.White);
                 }
@@ -484,9 +483,8 @@ namespace Flap
                 }
 
                 bool isHotKeyBound = IsBound && !IsActive && IsAffordable();
-                bool isHotKeyY = IsHotKeyY;
 
-                if (isHotKeyBound && isHotKeyY)
+                if (isHotKeyBound && IsHotKeyY)
                 {
                     spriteBatch.Draw(boundButtonTexture(), new Vector2(pos.X, expiredAreaDest.Bottom), Color.White);
                     spriteBatch.Draw(_buttonHotKeyY, new Vector2(normalAreaDest.Right - _buttonHotKeyY.Width, expiredAreaDest.Bottom), Color.White);
@@ -497,7 +495,7 @@ namespace Flap
                         new Vector2(expiredAreaDest.Center.X - _buttonHotKeyB.Width / 2, expiredAreaDest.Bottom),
                         Color.White);
                 }
-                else if (isHotKeyY)
+                else if (IsHotKeyY)
                 {
                     spriteBatch.Draw(_buttonHotKeyY, new Vector2(expiredAreaDest.Center.X - _buttonHotKeyY.Width / 2, expiredAreaDest.Bottom), Color.White);
                 }
